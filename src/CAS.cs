@@ -1,5 +1,4 @@
 using VeltaNex.Data.VeltaNexClient.Protocol;
-using VeltaNex.Data.VeltaNexClient.XA;
 
 namespace VeltaNex.Data.VeltaNexClient
 {

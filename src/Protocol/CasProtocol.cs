@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using VeltaNex.Data.VeltaNexClient;
-using VeltaNex.Data.VeltaNexClient.Net;
 
 namespace VeltaNex.Data.VeltaNexClient.Protocol
 {
@@ -634,7 +633,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         {
             totalCount = 0;
             EnsureUsable();
-            var writer = new PacketWriter(CasFunctionCode.GetNextResult);
+            var writer = new PacketWriter(CasFunctionCode.NextResult);
             writer.AddInt(Handle);
             writer.AddInt(0); // result set index
             try
@@ -757,7 +756,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             connection.ReleaseHandle(Handle, this);
             if (!autoCommit || connection.StatementPooling || holdable)
             {
-                var writer = new PacketWriter(CasFunctionCode.CloseRequestHandle);
+                var writer = new PacketWriter(CasFunctionCode.CloseReqHandle);
                 writer.AddInt(Handle);
                 writer.AddByte((byte)(autoCommit ? 1 : 0));
                 try

@@ -52,9 +52,9 @@ internal static class ValueConverter
             return VeltaNexDataType.CCI_U_TYPE_VARBIT;
         if (u == typeof(VeltaNexOid))
             return VeltaNexDataType.CCI_U_TYPE_OBJECT;
-        if (u == typeof(Blobs.VeltaNexBlob))
+        if (u == typeof(VeltaNexBlob))
             return VeltaNexDataType.CCI_U_TYPE_BLOB;
-        if (u == typeof(Blobs.VeltaNexClob))
+        if (u == typeof(VeltaNexClob))
             return VeltaNexDataType.CCI_U_TYPE_CLOB;
         // Any other array or collection, char[] included, is sent as SEQUENCE.
         if (u.IsArray || (typeof(System.Collections.IEnumerable).IsAssignableFrom(u) && u != typeof(string)))

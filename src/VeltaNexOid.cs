@@ -2,12 +2,12 @@ using System;
 using System.Buffers.Binary;
 using System.Globalization;
 
-namespace VeltaNex.Data.CoraDBClient
+namespace VeltaNex.Data.VeltaNexClient
 {
     /// <summary>
     /// Cubrid Object ID
     /// </summary>
-    public sealed class CoraDBOid : IEquatable<CoraDBOid>
+    public sealed class VeltaNexOid : IEquatable<VeltaNexOid>
     {
         /// <summary>
         /// Every constructor yields exactly this many bytes: a 4-byte page, then a 2-byte slot,
@@ -17,7 +17,7 @@ namespace VeltaNex.Data.CoraDBClient
         public const int OID_BYTE_SIZE = 8;
         private readonly byte[] oid;
 
-        public CoraDBOid(byte[] oid)
+        public VeltaNexOid(byte[] oid)
         {
             if (oid == null)
             {
@@ -38,7 +38,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// Constructs an OID from its '@page|slot|volume' string representation.
         /// </summary>
         /// <param name="oidStr"><see cref="Get_OidStr"/></param>
-        public CoraDBOid(string oidStr)
+        public VeltaNexOid(string oidStr)
         {
             if (oidStr == null || !oidStr.StartsWith("@", StringComparison.Ordinal))
             {
@@ -76,7 +76,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// <param name="page">the OID page</param>
         /// <param name="slot">the OID slot</param>
         /// <param name="volume">the OID volume</param>
-        public CoraDBOid(int page, short slot, short volume)
+        public VeltaNexOid(int page, short slot, short volume)
             : this("@" + page.ToString(CultureInfo.InvariantCulture) + "|" + slot.ToString(CultureInfo.InvariantCulture) + "|" + volume.ToString(CultureInfo.InvariantCulture))
         {
         }
@@ -143,11 +143,11 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// Determines whether two <see cref="CoraDBOid" /> instances are equal.
+        /// Determines whether two <see cref="VeltaNexOid" /> instances are equal.
         /// </summary>
         /// <param name="other">the other instance</param>
         /// <returns><c>true</c> if they are equal, otherwise, <c>false</c></returns>
-        public bool Equals(CoraDBOid other)
+        public bool Equals(VeltaNexOid other)
         {
             if (other == null)
             {
@@ -167,13 +167,13 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// Determines whether this <see cref="CoraDBOid" /> instance is equal to another object.
+        /// Determines whether this <see cref="VeltaNexOid" /> instance is equal to another object.
         /// </summary>
         /// <param name="obj">the object to check</param>
         /// <returns><c>true</c> if they are equal, otherwise, <c>false</c></returns>
         public override bool Equals(object obj)
         {
-            return Equals(obj as CoraDBOid);
+            return Equals(obj as VeltaNexOid);
         }
 
         public override int GetHashCode()
@@ -192,7 +192,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// </summary>
         /// <param name="bytes">The eight OID bytes, or <c>null</c> for a null OID.</param>
         /// <returns>The corresponding OID, or <c>null</c> if <paramref name="bytes"/> is <c>null</c> or contains no set bit.</returns>
-        internal static CoraDBOid? FromBytesOrNull(byte[]? bytes)
+        internal static VeltaNexOid? FromBytesOrNull(byte[]? bytes)
         {
             // A wrong length gives null here, not the ArgumentException the byte constructor would
             // throw.
@@ -206,7 +206,7 @@ namespace VeltaNex.Data.CoraDBClient
                 if (b != 0)
                 {
                     // The constructor copies the array, so the caller may reuse its buffer.
-                    return new CoraDBOid(bytes);
+                    return new VeltaNexOid(bytes);
                 }
             }
 

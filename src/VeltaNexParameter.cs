@@ -3,24 +3,24 @@ using System.Data.Common;
 using System;
 using System.Text;
 
-namespace VeltaNex.Data.CoraDBClient
+namespace VeltaNex.Data.VeltaNexClient
 {
     /// <summary>
     /// A <see cref="DbParameter" /> implementation for the CUBRID database.
     /// </summary>
     /// <remarks>
-    /// The underlying <see cref="CoraDBDataType" /> can be inferred from the value of the parameter.
+    /// The underlying <see cref="VeltaNexDataType" /> can be inferred from the value of the parameter.
     /// </remarks>
-    public sealed class CoraDBParameter : DbParameter, ICloneable
+    public sealed class VeltaNexParameter : DbParameter, ICloneable
     {
-        private CoraDBDataType innerDataType;
-        private CoraDBDataType dataType;
+        private VeltaNexDataType innerDataType;
+        private VeltaNexDataType dataType;
         private int size;
         private bool sourceColumnNullMapping;
         private object? value;
         private Encoding? parameterEncoding;
         /// <summary>
-        /// While this is true, CoraDBDataType and DbType are recomputed from Value on every read.
+        /// While this is true, VeltaNexDataType and DbType are recomputed from Value on every read.
         /// Setting either property clears it, and only ResetDbType sets it again.
         /// </summary>
         private bool inferDataTypesFromValue = true;
@@ -38,50 +38,50 @@ namespace VeltaNex.Data.CoraDBClient
         /// </remarks>
         public int Pos { get; set; } = -1;
 
-        public CoraDBParameter() { }
+        public VeltaNexParameter() { }
 
-        public CoraDBParameter(object value)
+        public VeltaNexParameter(object value)
         {
             this.Value = value;
         }
 
-        public CoraDBParameter(CoraDBDataType coradbDataType)
+        public VeltaNexParameter(VeltaNexDataType veltanexDataType)
         {
-            this.CoraDBDataType = coradbDataType;
+            this.VeltaNexDataType = veltanexDataType;
         }
 
-        public CoraDBParameter(string parameterName, object value)
+        public VeltaNexParameter(string parameterName, object value)
         {
             this.ParameterName = parameterName;
             this.Value = value;
         }
 
-        public CoraDBParameter(string parameterName, DbType dbType)
+        public VeltaNexParameter(string parameterName, DbType dbType)
         {
             this.ParameterName = parameterName;
             this.DbType = dbType;
         }
 
-        public CoraDBParameter(string parameterName, CoraDBDataType coradbDataType)
+        public VeltaNexParameter(string parameterName, VeltaNexDataType veltanexDataType)
         {
             this.ParameterName = parameterName;
-            this.CoraDBDataType = coradbDataType;
+            this.VeltaNexDataType = veltanexDataType;
         }
 
-        public CoraDBParameter(string parameterName, CoraDBDataType coradbDataType, int size)
-            : this(parameterName, coradbDataType)
+        public VeltaNexParameter(string parameterName, VeltaNexDataType veltanexDataType, int size)
+            : this(parameterName, veltanexDataType)
         {
             // A later Value assignment replaces this size for string and byte[] values.
             this.size = size;
         }
 
-        public CoraDBParameter(string parameterName, CoraDBDataType coradbDataType, int size, string sourceColumn)
-            : this(parameterName, coradbDataType, size)
+        public VeltaNexParameter(string parameterName, VeltaNexDataType veltanexDataType, int size, string sourceColumn)
+            : this(parameterName, veltanexDataType, size)
         {
             this.SourceColumn = sourceColumn;
         }
 
-        public CoraDBParameter(string parameterName, DbType type, ParameterDirection dir, string col, DataRowVersion ver, object val)
+        public VeltaNexParameter(string parameterName, DbType type, ParameterDirection dir, string col, DataRowVersion ver, object val)
         {
             this.ParameterName = parameterName;
             this.DbType = type;
@@ -93,20 +93,20 @@ namespace VeltaNex.Data.CoraDBClient
             this.value = val;
         }
 
-        public CoraDBParameter(string parameterName, CoraDBDataType coradbDataType, ParameterDirection dir, string col, DataRowVersion ver, object val)
+        public VeltaNexParameter(string parameterName, VeltaNexDataType veltanexDataType, ParameterDirection dir, string col, DataRowVersion ver, object val)
         {
             this.ParameterName = parameterName;
-            this.CoraDBDataType = coradbDataType;
+            this.VeltaNexDataType = veltanexDataType;
             this.direction = dir;
             this.SourceColumn = col;
             this.sourceVersion = ver;
             this.value = val;
         }
 
-        public CoraDBParameter(string parameterName, CoraDBDataType coradbDataType, int size, ParameterDirection direction, bool isNullable, byte precision, byte scale, string sourceColumn, DataRowVersion sourceVersion, object value)
+        public VeltaNexParameter(string parameterName, VeltaNexDataType veltanexDataType, int size, ParameterDirection direction, bool isNullable, byte precision, byte scale, string sourceColumn, DataRowVersion sourceVersion, object value)
         {
             this.ParameterName = parameterName;
-            this.CoraDBDataType = coradbDataType;
+            this.VeltaNexDataType = veltanexDataType;
             this.size = size;
             this.direction = direction;
             this.IsNullable = isNullable;
@@ -120,9 +120,9 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// The <see cref="CoraDBDataType" /> of the parameter.
+        /// The <see cref="VeltaNexDataType" /> of the parameter.
         /// </summary>
-        public CoraDBDataType CoraDBDataType
+        public VeltaNexDataType VeltaNexDataType
         {
             get
             {
@@ -134,7 +134,7 @@ namespace VeltaNex.Data.CoraDBClient
             set
             {
                 // Any type set here turns inference off, even CCI_U_TYPE_FIRST; ResetDbType is the
-                // only way back. ToDbType throws CoraDBException for types without a case.
+                // only way back. ToDbType throws VeltaNexException for types without a case.
                 dataType = value;
                 dbType = ToDbType(value);
                 inferDataTypesFromValue = false;
@@ -142,30 +142,30 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// Gets or sets the inner <see cref="CoraDBDataType" /> of the collection data type specified for JDBC-like
+        /// Gets or sets the inner <see cref="VeltaNexDataType" /> of the collection data type specified for JDBC-like
         /// <c>setArray</c> support. The set of valid values is limited to the following:
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_CHAR" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_NCHAR" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_VARNCHAR" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_STRING" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_BIT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_VARBIT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_NUMERIC" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_INT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_SHORT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_MONETARY" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_FLOAT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_DOUBLE" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_DATE" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_TIME" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_TIMESTAMP" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_DATETIME" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_BIGINT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_OBJECT" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_BLOB" />,
-        /// <see cref="CoraDBDataType.CCI_U_TYPE_CLOB" />.
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_CHAR" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_NCHAR" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_VARNCHAR" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_STRING" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_BIT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_VARBIT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_NUMERIC" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_INT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_SHORT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_MONETARY" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_FLOAT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_DOUBLE" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_DATE" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_TIME" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_TIMESTAMP" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_DATETIME" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_BIGINT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_OBJECT" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_BLOB" />,
+        /// <see cref="VeltaNexDataType.CCI_U_TYPE_CLOB" />.
         /// </summary>
-        public CoraDBDataType InnerCoraDBDataType
+        public VeltaNexDataType InnerVeltaNexDataType
         {
             get { return innerDataType; }
             set { innerDataType = value; }
@@ -216,7 +216,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// Gets or sets whether the parameter is nullable or not.
         /// </summary>
         /// <remarks>
-        /// The value of this property is ignored and therefore <see cref="CoraDBParameter.IsNullable" />
+        /// The value of this property is ignored and therefore <see cref="VeltaNexParameter.IsNullable" />
         /// is not taken into account by CUBRID providers.
         /// </remarks>
         public override bool IsNullable { get; set; }
@@ -248,7 +248,7 @@ namespace VeltaNex.Data.CoraDBClient
 
         /// <summary>
         /// Gets or sets the value of the parameter. The actual type must be compatible with the underlying
-        /// <see cref="CoraDBDataType" />.
+        /// <see cref="VeltaNexDataType" />.
         /// </summary>
         public override object? Value
         {
@@ -275,7 +275,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// Gets or sets the maximum size (in number of bytes) of the parameter value.
         /// </summary>
         /// <remarks>
-        /// The value of this property is ignored and therefore <see cref="CoraDBParameter.Size" /> is not
+        /// The value of this property is ignored and therefore <see cref="VeltaNexParameter.Size" /> is not
         /// taken into account by CUBRID providers except for BLOB/CLOB streaming,
         /// where Size (AUTO_BIND_MAX_SIZE) controls the maximum LOB payload bytes.
         /// See https://www.cubrid.org/manual/en/11.2/api/jdbc.html#auto-bind-max-size.
@@ -297,7 +297,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// Gets or sets floating point precision.
         /// </summary>
         /// <remarks>
-        /// The value of this property is ignored and therefore <see cref="CoraDBParameter.Precision" /> is not
+        /// The value of this property is ignored and therefore <see cref="VeltaNexParameter.Precision" /> is not
         /// taken into account by CUBRID providers.
         /// </remarks>
         public override byte Precision { get; set; }
@@ -306,7 +306,7 @@ namespace VeltaNex.Data.CoraDBClient
         /// Gets or sets floating point scale.
         /// </summary>
         /// <remarks>
-        /// The value of this property is ignored and therefore <see cref="CoraDBParameter.Scale" /> is not
+        /// The value of this property is ignored and therefore <see cref="VeltaNexParameter.Scale" /> is not
         /// taken into account by CUBRID providers.
         /// </remarks>
         public override byte Scale { get; set; }
@@ -318,7 +318,7 @@ namespace VeltaNex.Data.CoraDBClient
         {
             inferDataTypesFromValue = true;
             // CCI_U_TYPE_FIRST is the no-type marker, and ToDbType maps it to DbType.Object.
-            dataType = CoraDBDataType.CCI_U_TYPE_FIRST;
+            dataType = VeltaNexDataType.CCI_U_TYPE_FIRST;
             dbType = DbType.Object;
         }
 
@@ -327,20 +327,20 @@ namespace VeltaNex.Data.CoraDBClient
         /// </summary>
         public bool IsTypeInferred => inferDataTypesFromValue;
 
-        private CoraDBDataType InferFromValue()
+        private VeltaNexDataType InferFromValue()
         {
             // Null and DBNull give the marker type, so DbType reads as Object for them.
             if (value == null || value is DBNull)
-                return CoraDBDataType.CCI_U_TYPE_FIRST;
+                return VeltaNexDataType.CCI_U_TYPE_FIRST;
 
-            CoraDBDataType type = Protocol.ValueConverter.InferDataType(value.GetType());
+            VeltaNexDataType type = Protocol.ValueConverter.InferDataType(value.GetType());
             // A zero result from InferDataType is treated as a string.
-            return type == 0 ? CoraDBDataType.CCI_U_TYPE_STRING : type;
+            return type == 0 ? VeltaNexDataType.CCI_U_TYPE_STRING : type;
         }
 
         // http://msdn.microsoft.com/en-us/library/System.Data.DbType.aspx
         // http://www.cubrid.org/manual/91/en/sql/datatype.html
-        public static CoraDBDataType FromDbType(DbType type)
+        public static VeltaNexDataType FromDbType(DbType type)
         {
             // Unsigned types widen to the next larger signed type so that their full range fits.
             // UInt16 up to 65535 needs INT, and UInt32 needs BIGINT. UInt64 up to
@@ -352,157 +352,157 @@ namespace VeltaNex.Data.CoraDBClient
                 case DbType.Boolean:
                 case DbType.Int16:
                 case DbType.SByte:
-                    return CoraDBDataType.CCI_U_TYPE_SHORT;
+                    return VeltaNexDataType.CCI_U_TYPE_SHORT;
 
                 case DbType.Int32:
                 case DbType.UInt16:
-                    return CoraDBDataType.CCI_U_TYPE_INT;
+                    return VeltaNexDataType.CCI_U_TYPE_INT;
 
                 case DbType.Int64:
                 case DbType.UInt32:
-                    return CoraDBDataType.CCI_U_TYPE_BIGINT;
+                    return VeltaNexDataType.CCI_U_TYPE_BIGINT;
 
                 case DbType.UInt64:
-                    return CoraDBDataType.CCI_U_TYPE_NUMERIC;
+                    return VeltaNexDataType.CCI_U_TYPE_NUMERIC;
 
                 case DbType.AnsiString:
                 // A Guid is sent as text.
                 case DbType.Guid:
                 case DbType.String:
                 case DbType.Xml:
-                    return CoraDBDataType.CCI_U_TYPE_STRING;
+                    return VeltaNexDataType.CCI_U_TYPE_STRING;
 
                 case DbType.AnsiStringFixedLength:
                 case DbType.StringFixedLength:
-                    return CoraDBDataType.CCI_U_TYPE_CHAR;
+                    return VeltaNexDataType.CCI_U_TYPE_CHAR;
 
                 case DbType.Single:
-                    return CoraDBDataType.CCI_U_TYPE_FLOAT;
+                    return VeltaNexDataType.CCI_U_TYPE_FLOAT;
 
                 case DbType.Double:
-                    return CoraDBDataType.CCI_U_TYPE_DOUBLE;
+                    return VeltaNexDataType.CCI_U_TYPE_DOUBLE;
 
                 case DbType.Decimal:
                 case DbType.VarNumeric:
-                    return CoraDBDataType.CCI_U_TYPE_NUMERIC;
+                    return VeltaNexDataType.CCI_U_TYPE_NUMERIC;
 
                 case DbType.Currency:
-                    return CoraDBDataType.CCI_U_TYPE_MONETARY;
+                    return VeltaNexDataType.CCI_U_TYPE_MONETARY;
 
                 case DbType.Date:
-                    return CoraDBDataType.CCI_U_TYPE_DATE;
+                    return VeltaNexDataType.CCI_U_TYPE_DATE;
 
                 case DbType.Time:
-                    return CoraDBDataType.CCI_U_TYPE_TIME;
+                    return VeltaNexDataType.CCI_U_TYPE_TIME;
 
                 case DbType.DateTime:
                 case DbType.DateTime2:
-                    return CoraDBDataType.CCI_U_TYPE_DATETIME;
+                    return VeltaNexDataType.CCI_U_TYPE_DATETIME;
 
                 case DbType.DateTimeOffset:
-                    return CoraDBDataType.CCI_U_TYPE_DATETIMETZ;
+                    return VeltaNexDataType.CCI_U_TYPE_DATETIMETZ;
 
                 case DbType.Binary:
-                    return CoraDBDataType.CCI_U_TYPE_VARBIT;
+                    return VeltaNexDataType.CCI_U_TYPE_VARBIT;
 
                 // Reached only through direct calls, because the DbType setter intercepts Object
                 // before calling here.
                 case DbType.Object:
-                    return CoraDBDataType.CCI_U_TYPE_OBJECT;
+                    return VeltaNexDataType.CCI_U_TYPE_OBJECT;
 
                 default:
-                    throw new CoraDBException(Messages.Get(MsgId.DbTypeCantBeMappedToCoraDBDataType) + ": " + type.ToString());
+                    throw new VeltaNexException(Messages.Get(MsgId.DbTypeCantBeMappedToVeltaNexDataType) + ": " + type.ToString());
             }
         }
 
         // http://msdn.microsoft.com/en-us/library/bbw6zyha.aspx
         // http://www.cubrid.org/manual/91/en/sql/datatype.html
-        public static DbType ToDbType(CoraDBDataType type)
+        public static DbType ToDbType(VeltaNexDataType type)
         {
             // Several server types collapse onto one DbType, so ToDbType followed by FromDbType
             // need not return the starting type. TIMESTAMP gives DateTime, which maps back to
             // DATETIME. Types without a case throw.
             switch (type)
             {
-                case CoraDBDataType.CCI_U_TYPE_FIRST:
+                case VeltaNexDataType.CCI_U_TYPE_FIRST:
                     return DbType.Object;
 
-                case CoraDBDataType.CCI_U_TYPE_SHORT:
+                case VeltaNexDataType.CCI_U_TYPE_SHORT:
                     return DbType.Int16;
 
-                case CoraDBDataType.CCI_U_TYPE_USHORT:
+                case VeltaNexDataType.CCI_U_TYPE_USHORT:
                     return DbType.UInt16;
 
-                case CoraDBDataType.CCI_U_TYPE_INT:
+                case VeltaNexDataType.CCI_U_TYPE_INT:
                     return DbType.Int32;
 
-                case CoraDBDataType.CCI_U_TYPE_UINT:
+                case VeltaNexDataType.CCI_U_TYPE_UINT:
                     return DbType.UInt32;
 
-                case CoraDBDataType.CCI_U_TYPE_BIGINT:
+                case VeltaNexDataType.CCI_U_TYPE_BIGINT:
                     return DbType.Int64;
 
-                case CoraDBDataType.CCI_U_TYPE_UBIGINT:
+                case VeltaNexDataType.CCI_U_TYPE_UBIGINT:
                     return DbType.UInt64;
 
-                case CoraDBDataType.CCI_U_TYPE_STRING:
-                case CoraDBDataType.CCI_U_TYPE_VARNCHAR:
-                case CoraDBDataType.CCI_U_TYPE_ENUM:
-                case CoraDBDataType.CCI_U_TYPE_JSON:
-                case CoraDBDataType.CCI_U_TYPE_GRAPH_OBJECT:
+                case VeltaNexDataType.CCI_U_TYPE_STRING:
+                case VeltaNexDataType.CCI_U_TYPE_VARNCHAR:
+                case VeltaNexDataType.CCI_U_TYPE_ENUM:
+                case VeltaNexDataType.CCI_U_TYPE_JSON:
+                case VeltaNexDataType.CCI_U_TYPE_GRAPH_OBJECT:
                     return DbType.String;
 
-                case CoraDBDataType.CCI_U_TYPE_CHAR:
-                case CoraDBDataType.CCI_U_TYPE_NCHAR:
+                case VeltaNexDataType.CCI_U_TYPE_CHAR:
+                case VeltaNexDataType.CCI_U_TYPE_NCHAR:
                     return DbType.StringFixedLength;
 
-                case CoraDBDataType.CCI_U_TYPE_FLOAT:
+                case VeltaNexDataType.CCI_U_TYPE_FLOAT:
                     return DbType.Single;
 
-                case CoraDBDataType.CCI_U_TYPE_DOUBLE:
+                case VeltaNexDataType.CCI_U_TYPE_DOUBLE:
                     return DbType.Double;
 
-                case CoraDBDataType.CCI_U_TYPE_MONETARY:
+                case VeltaNexDataType.CCI_U_TYPE_MONETARY:
                     return DbType.Currency;
 
-                case CoraDBDataType.CCI_U_TYPE_NUMERIC:
+                case VeltaNexDataType.CCI_U_TYPE_NUMERIC:
                     return DbType.Decimal;
 
-                case CoraDBDataType.CCI_U_TYPE_DATE:
+                case VeltaNexDataType.CCI_U_TYPE_DATE:
                     return DbType.Date;
 
-                case CoraDBDataType.CCI_U_TYPE_TIME:
+                case VeltaNexDataType.CCI_U_TYPE_TIME:
                     return DbType.Time;
 
-                case CoraDBDataType.CCI_U_TYPE_TIMESTAMP:
-                case CoraDBDataType.CCI_U_TYPE_DATETIME:
+                case VeltaNexDataType.CCI_U_TYPE_TIMESTAMP:
+                case VeltaNexDataType.CCI_U_TYPE_DATETIME:
                     return DbType.DateTime;
 
-                case CoraDBDataType.CCI_U_TYPE_TIMESTAMPTZ:
-                case CoraDBDataType.CCI_U_TYPE_TIMESTAMPLTZ:
-                case CoraDBDataType.CCI_U_TYPE_DATETIMETZ:
-                case CoraDBDataType.CCI_U_TYPE_DATETIMELTZ:
-                case CoraDBDataType.CCI_U_TYPE_TIMETZ:
+                case VeltaNexDataType.CCI_U_TYPE_TIMESTAMPTZ:
+                case VeltaNexDataType.CCI_U_TYPE_TIMESTAMPLTZ:
+                case VeltaNexDataType.CCI_U_TYPE_DATETIMETZ:
+                case VeltaNexDataType.CCI_U_TYPE_DATETIMELTZ:
+                case VeltaNexDataType.CCI_U_TYPE_TIMETZ:
                     return DbType.DateTimeOffset;
 
-                case CoraDBDataType.CCI_U_TYPE_BIT:
-                case CoraDBDataType.CCI_U_TYPE_VARBIT:
-                case CoraDBDataType.CCI_U_TYPE_BLOB:
+                case VeltaNexDataType.CCI_U_TYPE_BIT:
+                case VeltaNexDataType.CCI_U_TYPE_VARBIT:
+                case VeltaNexDataType.CCI_U_TYPE_BLOB:
                     return DbType.Binary;
 
                 // CLOB reads as String, while BLOB reads as Binary.
-                case CoraDBDataType.CCI_U_TYPE_CLOB:
+                case VeltaNexDataType.CCI_U_TYPE_CLOB:
                     return DbType.String;
 
-                case CoraDBDataType.CCI_U_TYPE_SET:
-                case CoraDBDataType.CCI_U_TYPE_MULTISET:
-                case CoraDBDataType.CCI_U_TYPE_SEQUENCE:
-                case CoraDBDataType.CCI_U_TYPE_OBJECT:
-                case CoraDBDataType.CCI_U_TYPE_RESULTSET:
+                case VeltaNexDataType.CCI_U_TYPE_SET:
+                case VeltaNexDataType.CCI_U_TYPE_MULTISET:
+                case VeltaNexDataType.CCI_U_TYPE_SEQUENCE:
+                case VeltaNexDataType.CCI_U_TYPE_OBJECT:
+                case VeltaNexDataType.CCI_U_TYPE_RESULTSET:
                     return DbType.Object;
 
                 default:
-                    throw new CoraDBException(Messages.Get(MsgId.CoraDBDataTypeCantBeMappedToDbType) + ": " + type.ToString());
+                    throw new VeltaNexException(Messages.Get(MsgId.VeltaNexDataTypeCantBeMappedToDbType) + ": " + type.ToString());
             }
         }
 
@@ -527,12 +527,12 @@ namespace VeltaNex.Data.CoraDBClient
             return this.Clone();
         }
 
-        public CoraDBParameter Clone()
+        public VeltaNexParameter Clone()
         {
             // Fields are copied directly so no setter re-runs: the inference flag, the size and
             // the stored DbType stay exactly as they are. Value and encoding are shared
             // references, not copies.
-            return new CoraDBParameter()
+            return new VeltaNexParameter()
             {
                 name = name,
                 dataType = dataType,

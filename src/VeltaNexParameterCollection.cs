@@ -5,44 +5,44 @@ using System.Data.Common;
 using System.Linq;
 using System.Text;
 
-namespace VeltaNex.Data.CoraDBClient
+namespace VeltaNex.Data.VeltaNexClient
 {
     /// <summary>
     /// A <see cref="DbParameterCollection" /> implementation for the CUBRID database.
     /// </summary>
-    public sealed class CoraDBParameterCollection : DbParameterCollection, IList<CoraDBParameter>
+    public sealed class VeltaNexParameterCollection : DbParameterCollection, IList<VeltaNexParameter>
     {
         private Encoding? parametersEncoding;
-        private readonly List<CoraDBParameter> paramList = new List<CoraDBParameter>();
+        private readonly List<VeltaNexParameter> paramList = new List<VeltaNexParameter>();
 
-        public CoraDBParameterCollection()
+        public VeltaNexParameterCollection()
         {
         }
 
         public string sql { get; set; }
 
         /// <summary>
-        /// Gets the number of <see cref="CoraDBParameter" /> objects in the collection.
+        /// Gets the number of <see cref="VeltaNexParameter" /> objects in the collection.
         /// </summary>
         public override int Count => paramList.Count;
 
         /// <summary>
-        /// Gets a value that indicates whether the <see cref="CoraDBParameterCollection" /> has a fixed size.
+        /// Gets a value that indicates whether the <see cref="VeltaNexParameterCollection" /> has a fixed size.
         /// </summary>
         public override bool IsFixedSize => false;
 
         /// <summary>
-        /// Gets a value that indicates whether the <see cref="CoraDBParameterCollection" /> is read-only.
+        /// Gets a value that indicates whether the <see cref="VeltaNexParameterCollection" /> is read-only.
         /// </summary>
         public override bool IsReadOnly => false;
 
         /// <summary>
-        /// Gets a value that indicates whether the <see cref="CoraDBParameterCollection" /> is synchronized.
+        /// Gets a value that indicates whether the <see cref="VeltaNexParameterCollection" /> is synchronized.
         /// </summary>
         public override bool IsSynchronized => (paramList as ICollection).IsSynchronized;
 
         /// <summary>
-        /// Gets an object that can be used to synchronize access to the <see cref="CoraDBParameterCollection" />.
+        /// Gets an object that can be used to synchronize access to the <see cref="VeltaNexParameterCollection" />.
         /// </summary>
         public override object SyncRoot => (paramList as ICollection).SyncRoot;
 
@@ -50,21 +50,21 @@ namespace VeltaNex.Data.CoraDBClient
         /// Gets the parameter at the given index.
         /// </summary>
         /// <param name="index">The index of the parameter.</param>
-        /// <returns>The <see cref="CoraDBParameter" /> object.</returns>
-        public new CoraDBParameter this[int index]
+        /// <returns>The <see cref="VeltaNexParameter" /> object.</returns>
+        public new VeltaNexParameter this[int index]
         {
-            get { return (CoraDBParameter)GetParameter(index); }
+            get { return (VeltaNexParameter)GetParameter(index); }
             set { SetParameter(index, value); }
         }
 
         /// <summary>
-        /// Gets the <see cref="CoraDBParameter" /> object with the given name.
+        /// Gets the <see cref="VeltaNexParameter" /> object with the given name.
         /// </summary>
         /// <param name="name">The name of the parameter.</param>
-        /// <returns>The <see cref="CoraDBParameter" /> object.</returns>
-        public new CoraDBParameter this[string name]
+        /// <returns>The <see cref="VeltaNexParameter" /> object.</returns>
+        public new VeltaNexParameter this[string name]
         {
-            get { return (CoraDBParameter)GetParameter(name); }
+            get { return (VeltaNexParameter)GetParameter(name); }
             set { SetParameter(name, value); }
         }
 
@@ -125,10 +125,10 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// Gets the <see cref="CoraDBParameter" /> object at the given index.
+        /// Gets the <see cref="VeltaNexParameter" /> object at the given index.
         /// </summary>
         /// <param name="index">The index of the parameter.</param>
-        /// <returns>The <see cref="CoraDBParameter" /> object.</returns>
+        /// <returns>The <see cref="VeltaNexParameter" /> object.</returns>
         protected override DbParameter GetParameter(int index)
         {
             ValidateIndex(index);
@@ -154,62 +154,62 @@ namespace VeltaNex.Data.CoraDBClient
         }
 
         /// <summary>
-        /// Adds a new <see cref="CoraDBParameter" /> parameter.
+        /// Adds a new <see cref="VeltaNexParameter" /> parameter.
         /// </summary>
         public void Add()
         {
             // This skips Validate, so the added parameter has an empty name and no lookup by name
             // can find it.
-            paramList.Add(new CoraDBParameter());
+            paramList.Add(new VeltaNexParameter());
         }
 
         public override int Add(object value)
         {
-            CoraDBParameter param = Validate(value);
+            VeltaNexParameter param = Validate(value);
             paramList.Add(param);
             return paramList.Count - 1;
         }
 
         /// <summary>
-        /// Adds the specified System.Data.CoraDBClient.CoraDBParameter object to the <see cref="CoraDBParameterCollection" />.
+        /// Adds the specified System.Data.VeltaNexClient.VeltaNexParameter object to the <see cref="VeltaNexParameterCollection" />.
         /// </summary>
-        /// <param name="parameter">The System.Data.CoraDBClient.CoraDBParameter to add to the collection.</param>
-        /// <returns>The System.Data.CoraDBClient.CoraDBParameter object.</returns>
-        public CoraDBParameter Add(CoraDBParameter parameter)
+        /// <param name="parameter">The System.Data.VeltaNexClient.VeltaNexParameter to add to the collection.</param>
+        /// <returns>The System.Data.VeltaNexClient.VeltaNexParameter object.</returns>
+        public VeltaNexParameter Add(VeltaNexParameter parameter)
         {
             this.Add((object)parameter);
             return parameter;
         }
 
-        public CoraDBParameter Add(string parameterName, CoraDBDataType dataType)
+        public VeltaNexParameter Add(string parameterName, VeltaNexDataType dataType)
         {
-            return Add(new CoraDBParameter(parameterName, dataType));
+            return Add(new VeltaNexParameter(parameterName, dataType));
         }
 
-        public CoraDBParameter Add(string parameterName, CoraDBDataType dataType, int size)
+        public VeltaNexParameter Add(string parameterName, VeltaNexDataType dataType, int size)
         {
-            return Add(new CoraDBParameter(parameterName, dataType, size));
+            return Add(new VeltaNexParameter(parameterName, dataType, size));
         }
 
-        public CoraDBParameter AddWithValue(string parameterName, object? value)
+        public VeltaNexParameter AddWithValue(string parameterName, object? value)
         {
             // Null is stored as DBNull, so the inferred type is the no-type marker and DbType
             // reads Object.
-            return Add(new CoraDBParameter(parameterName, value ?? DBNull.Value));
+            return Add(new VeltaNexParameter(parameterName, value ?? DBNull.Value));
         }
 
         /// <summary>
-        /// Adds a new <see cref="CoraDBParameter" /> parameter for a placeholder.
+        /// Adds a new <see cref="VeltaNexParameter" /> parameter for a placeholder.
         /// </summary>
-        /// <returns>The added <see cref="CoraDBParameter" /> object.</returns>
-        public CoraDBParameter AddPositional(object? value)
+        /// <returns>The added <see cref="VeltaNexParameter" /> object.</returns>
+        public VeltaNexParameter AddPositional(object? value)
         {
-            // This skips Validate, so the same instance may be added twice. A CoraDBParameter that
+            // This skips Validate, so the same instance may be added twice. A VeltaNexParameter that
             // keeps a name like "id" is added without the uniqueness check. Only an empty name is
             // replaced by "?".
-            CoraDBParameter? param = value as CoraDBParameter;
-            if(!(value is CoraDBParameter))
-                param = new CoraDBParameter("?",value ?? DBNull.Value);
+            VeltaNexParameter? param = value as VeltaNexParameter;
+            if(!(value is VeltaNexParameter))
+                param = new VeltaNexParameter("?",value ?? DBNull.Value);
 
             if (string.IsNullOrEmpty(param.ParameterName))
                 param.ParameterName = "?";
@@ -227,11 +227,11 @@ namespace VeltaNex.Data.CoraDBClient
 
         public override bool Contains(object? value)
         {
-            CoraDBParameter? parameter = value as CoraDBParameter;
+            VeltaNexParameter? parameter = value as VeltaNexParameter;
             // Null or a non-parameter throws here, while Remove(object) ignores them. Matching
-            // uses Equals, which CoraDBParameter does not override, so it is by reference.
+            // uses Equals, which VeltaNexParameter does not override, so it is by reference.
             if (parameter == null)
-                throw new ArgumentException(Messages.Get(MsgId.ArgumentMustBeCoraDBParameter));
+                throw new ArgumentException(Messages.Get(MsgId.ArgumentMustBeVeltaNexParameter));
 
             return paramList.Contains(parameter);
         }
@@ -251,16 +251,16 @@ namespace VeltaNex.Data.CoraDBClient
             return paramList.GetEnumerator();
         }
 
-        IEnumerator<CoraDBParameter> IEnumerable<CoraDBParameter>.GetEnumerator()
+        IEnumerator<VeltaNexParameter> IEnumerable<VeltaNexParameter>.GetEnumerator()
         {
             return paramList.GetEnumerator();
         }
 
         public override int IndexOf(object? value)
         {
-            CoraDBParameter? parameter = value as CoraDBParameter;
+            VeltaNexParameter? parameter = value as VeltaNexParameter;
             if (parameter == null)
-                throw new ArgumentException(Messages.Get(MsgId.ArgumentMustBeCoraDBParameter));
+                throw new ArgumentException(Messages.Get(MsgId.ArgumentMustBeVeltaNexParameter));
 
             return paramList.IndexOf(parameter);
         }
@@ -321,7 +321,7 @@ namespace VeltaNex.Data.CoraDBClient
 
         public override void Remove(object value)
         {
-            CoraDBParameter? parameter = value as CoraDBParameter;
+            VeltaNexParameter? parameter = value as VeltaNexParameter;
             if (parameter != null)
                 _ = paramList.Remove(parameter);
         }
@@ -345,9 +345,9 @@ namespace VeltaNex.Data.CoraDBClient
         {
             ValidateIndex(index);
 
-            CoraDBParameter? parameter = value as CoraDBParameter;
+            VeltaNexParameter? parameter = value as VeltaNexParameter;
             if (parameter == null)
-                throw new ArgumentException(Messages.Get(MsgId.OnlyCoraDBParameterObjectsAreValid));
+                throw new ArgumentException(Messages.Get(MsgId.OnlyVeltaNexParameterObjectsAreValid));
 
             // Only the name form is checked. Validate's same-instance and unique-name checks do
             // not run when replacing.
@@ -366,12 +366,12 @@ namespace VeltaNex.Data.CoraDBClient
             SetParameter(index, value);
         }
 
-        private CoraDBParameter Validate(object? value)
+        private VeltaNexParameter Validate(object? value)
         {
-            CoraDBParameter? parameter = value as CoraDBParameter;
+            VeltaNexParameter? parameter = value as VeltaNexParameter;
 
             if (parameter == null)
-                throw new ArgumentException(Messages.Get(MsgId.OnlyCoraDBParameterObjectsAreValid));
+                throw new ArgumentException(Messages.Get(MsgId.OnlyVeltaNexParameterObjectsAreValid));
             if (string.IsNullOrEmpty(parameter.ParameterName))
                 throw new ArgumentException(Messages.Get(MsgId.ParametersMustBeNamed));
             else if (!IsAcceptedName(parameter.ParameterName))
@@ -398,13 +398,13 @@ namespace VeltaNex.Data.CoraDBClient
             return parameter;
         }
 
-        #region IList<CoraDBParameter> implementation
+        #region IList<VeltaNexParameter> implementation
 
         /// <summary>
         /// These explicit IList members do not throw on null or foreign items as the object
         /// overloads do. Insert and Add still go through Validate.
         /// </summary>
-        int IList<CoraDBParameter>.IndexOf(CoraDBParameter item)
+        int IList<VeltaNexParameter>.IndexOf(VeltaNexParameter item)
         {
             return paramList.IndexOf(item);
         }
@@ -414,27 +414,27 @@ namespace VeltaNex.Data.CoraDBClient
         /// </summary>
         /// <param name="index">The index at which item should be inserted.</param>
         /// <param name="item">The element to insert.</param>
-        void IList<CoraDBParameter>.Insert(int index, CoraDBParameter item)
+        void IList<VeltaNexParameter>.Insert(int index, VeltaNexParameter item)
         {
             Insert(index, item);
         }
 
-        void ICollection<CoraDBParameter>.Add(CoraDBParameter item)
+        void ICollection<VeltaNexParameter>.Add(VeltaNexParameter item)
         {
             Add(item);
         }
 
-        bool ICollection<CoraDBParameter>.Contains(CoraDBParameter item)
+        bool ICollection<VeltaNexParameter>.Contains(VeltaNexParameter item)
         {
             return paramList.Contains(item);
         }
 
-        void ICollection<CoraDBParameter>.CopyTo(CoraDBParameter[] array, int arrayIndex)
+        void ICollection<VeltaNexParameter>.CopyTo(VeltaNexParameter[] array, int arrayIndex)
         {
             paramList.CopyTo(array, arrayIndex);
         }
 
-        bool ICollection<CoraDBParameter>.Remove(CoraDBParameter item)
+        bool ICollection<VeltaNexParameter>.Remove(VeltaNexParameter item)
         {
             return paramList.Remove(item);
         }

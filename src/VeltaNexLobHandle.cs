@@ -1,0 +1,40 @@
+using System;
+using System.Buffers.Binary;
+using System.Text;
+
+namespace VeltaNex.Data.VeltaNexClient
+{
+    /// <summary>
+    /// The broker's packed LOB handle, big-endian: int LOB type, long size, int locator length,
+    /// then the locator bytes ending in NUL.
+    /// </summary>
+    public sealed class VeltaNexLobHandle
+    {
+        private const int SizeOffset = 4;
+        private const int LocatorOffset = 16;
+        private readonly byte[] packed;
+
+        public VeltaNexLobHandle(VeltaNexDataType lobType, byte[] packedLobHandle)
+        {
+            LobType = lobType;
+            packed = packedLobHandle ?? throw new ArgumentNullException(nameof(packedLobHandle));
+        }
+
+        public VeltaNexDataType LobType { get; }
+
+        public long LobSize => BinaryPrimitives.ReadInt64BigEndian(packed.AsSpan(SizeOffset, 8));
+
+        public void SetLobSize(long size) => BinaryPrimitives.WriteInt64BigEndian(packed.AsSpan(SizeOffset, 8), size);
+
+        public byte[] GetPackedLobHandle() => (byte[])packed.Clone();
+
+        internal byte[] PackedLobHandleNoCopy => packed;
+
+        /// <summary>The locator text.</summary>
+        public override string ToString()
+        {
+            int length = Math.Min(BinaryPrimitives.ReadInt32BigEndian(packed.AsSpan(12, 4)), packed.Length - LocatorOffset);
+            return Encoding.ASCII.GetString(packed, LocatorOffset, Math.Max(0, length)).TrimEnd('\0');
+        }
+    }
+}
