@@ -269,6 +269,13 @@ namespace VeltaNex.Data.VeltaNexClient
                 {
                     Logger.Debug("{0}", caller);
                 }
+                // A connection lost by an earlier request comes back before this one, unless a
+                // transaction was open on it.
+                if (!Cas.IsOpen && CurrentTransaction == null && !Cas.WasInTransactionWhenLost)
+                {
+                    Cas.Reconnect();
+                    NoteActiveHost();
+                }
                 // After a failover, go back to the first host once rctime has passed, between
                 // transactions and with no reader open.
                 if (failedOverAt != 0 && CurrentTransaction == null && openReaders == 0 && !Cas.InTransaction

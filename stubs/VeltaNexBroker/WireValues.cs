@@ -132,7 +132,7 @@ namespace VeltaNexBroker
                 {
                     elements.Add(e.ValueKind switch
                     {
-                        JsonValueKind.Number => e.TryGetInt64(out long l) ? l : e.GetDouble(),
+                        JsonValueKind.Number => e.TryGetInt64(out long l) ? (object)l : e.GetDouble(),
                         JsonValueKind.String => e.GetString(),
                         JsonValueKind.Null => null,
                         _ => e.GetRawText(),
