@@ -7,8 +7,6 @@ namespace VeltaNex.Data.VeltaNexClient
     [System.ComponentModel.DesignerCategory("Code")]
     public sealed class VeltaNexDataAdapter : DbDataAdapter
     {
-        public VeltaNexDataAdapter() { }
-
         public VeltaNexDataAdapter(VeltaNexCommand selectCommand)
         {
             SelectCommand = selectCommand;

@@ -14,13 +14,11 @@ namespace VeltaNex.Data.VeltaNexClient
         private const int LocatorOffset = 16;
         private readonly byte[] packed;
 
+        // The LOB type is also the packed handle's first field, which is what the broker reads.
         public VeltaNexLobHandle(VeltaNexDataType lobType, byte[] packedLobHandle)
         {
-            LobType = lobType;
             packed = packedLobHandle ?? throw new ArgumentNullException(nameof(packedLobHandle));
         }
-
-        public VeltaNexDataType LobType { get; }
 
         public long LobSize => BinaryPrimitives.ReadInt64BigEndian(packed.AsSpan(SizeOffset, 8));
 

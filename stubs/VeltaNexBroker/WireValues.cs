@@ -67,7 +67,7 @@ namespace VeltaNexBroker
                 case VeltaNexDataType.CCI_U_TYPE_TIMESTAMPLTZ:
                 case VeltaNexDataType.CCI_U_TYPE_DATETIMETZ:
                 case VeltaNexDataType.CCI_U_TYPE_DATETIMELTZ:
-                    return ReadDateTimeBind(type, reader, data.Length);
+                    return ReadDateTimeBind(type, reader);
                 case VeltaNexDataType.CCI_U_TYPE_BIT:
                 case VeltaNexDataType.CCI_U_TYPE_VARBIT:
                     return data;
@@ -95,7 +95,7 @@ namespace VeltaNexBroker
         }
 
         // The driver sends every date-time as seven shorts, the zoned ones followed by the zone.
-        private static string ReadDateTimeBind(VeltaNexDataType type, PacketReader reader, int size)
+        private static string ReadDateTimeBind(VeltaNexDataType type, PacketReader reader)
         {
             int[] f = new int[7];
             for (int i = 0; i < 7; i++)
