@@ -277,9 +277,11 @@ namespace VeltaNex.Data.VeltaNexClient
             {
                 throw new InvalidOperationException(Messages.Get(MsgId.InvalidAttemptToReadDataWhenReaderNotOpen));
             }
-            // Meta results, SingleResult and SchemaOnly never advance. The reader is left with no
-            // columns, as if the last result were read.
-            if (stmt.IsMetaResult || noMoreResults || (behavior & (CommandBehavior.SingleResult | CommandBehavior.SchemaOnly)) != 0)
+            // Meta results and SchemaOnly never advance, and SingleResult stops once a SELECT-like
+            // result has been reached. The reader is left with no columns, as if the last result
+            // were read.
+            if (stmt.IsMetaResult || noMoreResults || (behavior & CommandBehavior.SchemaOnly) != 0
+                || (isSelect && (behavior & CommandBehavior.SingleResult) != 0))
             {
                 EndOfResults();
                 return false;
@@ -587,8 +589,8 @@ namespace VeltaNex.Data.VeltaNexClient
                 row[SchemaTableColumn.ColumnName] = GetName(i);
                 row[SchemaTableColumn.ColumnOrdinal] = i;
                 row[SchemaTableColumn.ColumnSize] = col.Precision;
-                // Precision outside 0..32766 would not fit the short column and is left DBNull.
-                if (col.Precision >= 0 && col.Precision < short.MaxValue)
+                // Precision outside 0..32767 would not fit the short column and is left DBNull.
+                if (col.Precision >= 0 && col.Precision <= short.MaxValue)
                 {
                     row[SchemaTableColumn.NumericPrecision] = (short)col.Precision;
                 }

@@ -39,7 +39,8 @@ namespace VeltaNex.Data.VeltaNexClient
                 checkStr == "char" ||
                 checkStr == "string" ||
                 checkStr == "nchar" ||
-                checkStr == "nvarchar")
+                checkStr == "nvarchar" ||
+                checkStr == "varnchar")
             {
                 return true;
             }

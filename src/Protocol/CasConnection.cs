@@ -130,18 +130,18 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 {
                     foreach (var host in hostList)
                     {
+                        int perAttempt = 0;
+                        if (deadline != 0)
+                        {
+                            long remaining = deadline - Environment.TickCount64;
+                            if (remaining <= 0)
+                                throw last ?? new VeltaNexException(VeltaNexErrorCode.ER_TIMEOUT);
+                            perAttempt = (int)Math.Min(remaining,
+                                Math.Max(remaining / attemptsLeft, Math.Min(remaining, 2000)));
+                        }
+                        attemptsLeft--;
                         try
                         {
-                            int perAttempt = 0;
-                            if (deadline != 0)
-                            {
-                                long remaining = deadline - Environment.TickCount64;
-                                if (remaining <= 0)
-                                    throw last ?? new VeltaNexException(VeltaNexErrorCode.ER_TIMEOUT);
-                                perAttempt = (int)Math.Min(remaining,
-                                    Math.Max(remaining / attemptsLeft, Math.Min(remaining, 2000)));
-                            }
-                            attemptsLeft--;
                             ConnectTo(host, perAttempt);
                             return;
                         }

@@ -85,7 +85,7 @@ internal static class ValueConverter
         DateTimeOffset dto => dto.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture),
         DateOnly dAt => dAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         TimeOnly tOn => tOn.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
-        TimeSpan ts => ts.ToString(ts.Days != 0 ? @"d\.hh\:mm\:ss" : @"hh\:mm\:ss", CultureInfo.InvariantCulture),
+        TimeSpan ts => ts.ToString((ts < TimeSpan.Zero ? @"\-" : "") + (ts.Days != 0 ? @"d\.hh\:mm\:ss" : @"hh\:mm\:ss"), CultureInfo.InvariantCulture),
         byte[] bytes => Convert.ToHexString(bytes),
         char[] chars => new string(chars),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
@@ -373,7 +373,8 @@ internal static class ValueConverter
             return new VeltaNexDateTimeTz(dto);
 
         // "2020-01-31 12:00:00 Asia/Seoul": trailing zone name rides along unchanged.
-        int space = s.Trim().LastIndexOf(' ');
+        s = s.Trim();
+        int space = s.LastIndexOf(' ');
         if (space > 0)
             return new VeltaNexDateTimeTz(ParseDateTime(s[..space]), s[(space + 1)..].Trim());
 

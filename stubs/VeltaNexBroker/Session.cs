@@ -592,7 +592,10 @@ namespace VeltaNexBroker
                 {
                     if (reader.FieldCount == 0)
                     {
-                        result.Count = Math.Max(0, reader.RecordsAffected);
+                        // SQLite keeps the last change count through DDL: only DML affects rows.
+                        bool dml = statement.Type == VeltaNexStatementType.VELTANEX_STMT_INSERT
+                            || statement.Type == VeltaNexStatementType.VELTANEX_STMT_UPDATE || statement.Type == VeltaNexStatementType.VELTANEX_STMT_DELETE;
+                        result.Count = dml ? Math.Max(0, reader.RecordsAffected) : 0;
                     }
                     else
                     {
@@ -677,14 +680,16 @@ namespace VeltaNexBroker
             {
                 string table = row["BaseTableName"] as string;
                 bool expression = row["IsExpression"] is true || string.IsNullOrEmpty(table);
-                string declared = row["DataTypeName"] as string;
+                // SqliteDataReader's DataTypeName drops the "(10,2)": the base table keeps it.
+                string declared = (expression ? null : Scalar("SELECT type FROM pragma_table_info(?1) WHERE name = ?2", table, row["BaseColumnName"]) as string)
+                    ?? row["DataTypeName"] as string;
                 var column = new Column
                 {
                     Name = row["ColumnName"] as string,
                     RealName = row["BaseColumnName"] as string,
                     Table = table,
                     Type = expression ? VeltaNexDataType.CCI_U_TYPE_NULL : VeltaNexMetaData.NameToType(declared),
-                    NotNull = row["AllowDBNull"] is false,
+                    NotNull = row["AllowDBNull"] is false || row["IsKey"] is true,
                     Key = row["IsKey"] is true,
                     AutoIncrement = row["IsAutoIncrement"] is true,
                     Unique = row["IsUnique"] is true,

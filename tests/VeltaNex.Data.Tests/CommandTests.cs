@@ -28,6 +28,7 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(3, Execute(connection, "INSERT INTO dml VALUES (1, 'a'), (2, 'b'), (3, 'c')"));
             Assert.Equal(2, Execute(connection, "UPDATE dml SET name = 'z' WHERE id > 1"));
             Assert.Equal(1, Execute(connection, "DELETE FROM dml WHERE id = 1"));
+            Assert.Equal(0, Execute(connection, "CREATE INDEX dml_name ON dml(name)"));
             Assert.Contains("UNIQUE", Assert.Throws<VeltaNexException>(() => Execute(connection, "INSERT INTO dml VALUES (2, 'again')")).Message);
             Assert.Throws<InvalidOperationException>(() => new VeltaNexCommand(" ", connection).ExecuteNonQuery());
         }
@@ -127,6 +128,13 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(10, Count(command.ExecuteReader()));
             command.MaxRows = 0;
             Assert.Equal(1, Count(command.ExecuteReader(CommandBehavior.SingleRow)));
+            Execute(connection, "CREATE TABLE sized(n NUMERIC(10,2), v VARCHAR(32767))");
+            using (VeltaNexDataReader sized = new VeltaNexCommand("SELECT n, v FROM sized", connection).ExecuteReader())
+            {
+                DataTable schema = sized.GetSchemaTable();
+                Assert.Equal(new object[] { (short)10, (short)2, (short)32767 },
+                    new[] { schema.Rows[0][SchemaTableColumn.NumericPrecision], schema.Rows[0][SchemaTableColumn.NumericScale], schema.Rows[1][SchemaTableColumn.NumericPrecision] });
+            }
             using (VeltaNexDataReader schemaOnly = command.ExecuteReader(CommandBehavior.SchemaOnly))
             {
                 Assert.Equal(2, schemaOnly.FieldCount);
@@ -217,6 +225,8 @@ namespace VeltaNex.Data.Tests
             Assert.True(reader.Read());
             Assert.Equal(10L, reader.GetValue(0));
             Assert.False(reader.NextResult());
+            var single = new VeltaNexCommand("UPDATE multi SET x = x; SELECT x FROM multi; SELECT 2", connection);
+            Assert.Equal(1, Count(single.ExecuteReader(CommandBehavior.SingleResult)));
         }
 
         // Job 12

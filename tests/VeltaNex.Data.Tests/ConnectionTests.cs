@@ -150,8 +150,13 @@ namespace VeltaNex.Data.Tests
                 var started = DateTime.UtcNow;
                 var connection = new VeltaNexConnection("server=127.0.0.1;port=" + ((IPEndPoint)silent.LocalEndpoint).Port
                     + ";database=testdb;connectiontimeout=1;maxconnectionretrycount=5");
+                var logger = new ListLogger();
+                connection.Logger = logger;
                 Assert.True(Assert.Throws<VeltaNexException>(() => connection.Open()).IsCommunicationError);
                 Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
+                // Only the hosts tried before the deadline are logged as failed.
+                Assert.Equal(logger.Messages.Count(m => m.StartsWith("Connecting", StringComparison.Ordinal)),
+                    logger.Messages.Count(m => m.StartsWith("Connection to", StringComparison.Ordinal)));
             }
             finally
             {

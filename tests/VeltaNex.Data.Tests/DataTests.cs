@@ -218,7 +218,9 @@ namespace VeltaNex.Data.Tests
             adapter.RowUpdating += (_, e) => events.Add("updating " + e.StatementType);
             adapter.RowUpdated += (_, e) => events.Add("updated " + e.RecordsAffected);
             var table = new DataTable();
+            adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
             Assert.Equal(2, adapter.Fill(table));
+            Assert.Equal("id", table.PrimaryKey.Single().ColumnName);
             table.Rows[0]["name"] = "first";
             table.Rows.Add(3, "three");
             Assert.Equal(2, adapter.Update(table));
@@ -238,6 +240,7 @@ namespace VeltaNex.Data.Tests
             Assert.True(VeltaNexMetaData.IsNumericType("Monetary"));
             Assert.False(VeltaNexMetaData.IsNumericType("numeric(10,2)"));
             Assert.True(VeltaNexMetaData.IsTextType("NVARCHAR"));
+            Assert.True(VeltaNexMetaData.IsTextType("VARNCHAR"));
             Assert.True(VeltaNexMetaData.IsBitType("bit varying"));
             Assert.True(VeltaNexMetaData.IsCollectionType("list"));
             Assert.True(VeltaNexMetaData.IsDateTimeType("datetimeltz"));

@@ -111,6 +111,9 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(new VeltaNexDateTimeTz(new DateTime(2020, 1, 31, 12, 0, 0), "Asia/Seoul"),
                 ValueConverter.ToDateTimeTz("2020-01-31 12:00:00 Asia/Seoul"));
             Assert.Equal("+09:00", ValueConverter.ToDateTimeTz("2020-01-31T12:00:00+09:00").TimeZone);
+            Assert.Equal(new VeltaNexDateTimeTz(new DateTime(2020, 1, 31, 12, 0, 5), "Asia/Seoul"),
+                ValueConverter.ToDateTimeTz(" 2020-01-31 12:00:05 Asia/Seoul"));
+            Assert.Equal("-1.02:03:04", ValueConverter.ToInvariantString(-new TimeSpan(1, 2, 3, 4)));
         }
 
         [Fact]
