@@ -91,14 +91,7 @@ namespace VeltaNex.Data.VeltaNexClient
 
         public override string DataSource => Cas?.ActiveHost?.ToString() ?? Properties?.Server ?? string.Empty;
 
-        public override string ServerVersion
-        {
-            get
-            {
-                EnsureOpen();
-                return Run(() => Cas.GetDbVersion(GetAutoCommit()));
-            }
-        }
+        public override string ServerVersion => Run(() => Cas.GetDbVersion(GetAutoCommit()));
 
         public override int ConnectionTimeout =>
             Properties?.ConnectionTimeoutSeconds ?? VeltaNexConnectionProperties.DefaultConnectionTimeoutSeconds;
@@ -403,15 +396,10 @@ namespace VeltaNex.Data.VeltaNexClient
 
         // ------------------------------------------------- broker functions
 
-        public int GetDatabaseParameter(VeltaNexDatabaseParameter parameter)
-        {
-            EnsureOpen();
-            return Run(() => Cas.GetDbParameter(parameter));
-        }
+        public int GetDatabaseParameter(VeltaNexDatabaseParameter parameter) => Run(() => Cas.GetDbParameter(parameter));
 
         public void SetDatabaseParameter(VeltaNexDatabaseParameter parameter, int value)
         {
-            EnsureOpen();
             Run(() => SetDbParameter(parameter, value));
             if (parameter == VeltaNexDatabaseParameter.CCI_PARAM_AUTO_COMMIT)
             {
@@ -426,34 +414,17 @@ namespace VeltaNex.Data.VeltaNexClient
         }
 
         /// <summary>Runs SQL texts in one request; each gets its own result.</summary>
-        public VeltaNexBatchResult BatchExecute(string[] sqls)
-        {
-            EnsureOpen();
-            return Run(() => Cas.ExecuteBatch(sqls, GetAutoCommit(), Properties.QueryTimeoutSeconds * 1000));
-        }
+        public VeltaNexBatchResult BatchExecute(string[] sqls) => Run(() => Cas.ExecuteBatch(sqls, GetAutoCommit(), Properties.QueryTimeoutSeconds * 1000));
 
-        public object GetLastInsertId()
-        {
-            EnsureOpen();
-            return Run(() => Cas.GetLastInsertId());
-        }
+        public object GetLastInsertId() => Run(() => Cas.GetLastInsertId());
 
         /// <summary>The row count of the last statement.</summary>
-        public int GetRowCount()
-        {
-            EnsureOpen();
-            return Run(() => Cas.GetRowCount());
-        }
+        public int GetRowCount() => Run(() => Cas.GetRowCount());
 
-        public bool Ping()
-        {
-            EnsureOpen();
-            return Run(() => Cas.CheckCas());
-        }
+        public bool Ping() => Run(() => Cas.CheckCas());
 
         public void EndSession()
         {
-            EnsureOpen();
             Run(() =>
             {
                 Cas.EndSession();
@@ -461,11 +432,7 @@ namespace VeltaNex.Data.VeltaNexClient
             });
         }
 
-        public int GetCasStatus()
-        {
-            EnsureOpen();
-            return Run(() => Cas.GetCasStatus(ConnectionTimeout * 1000));
-        }
+        public int GetCasStatus() => Run(() => Cas.GetCasStatus(ConnectionTimeout * 1000));
 
         public string GetQueryPlanOnly(string sql) => Run(() => Cas.GetQueryPlan(sql));
 
@@ -482,11 +449,7 @@ namespace VeltaNex.Data.VeltaNexClient
         public string GetClassNameByOid(VeltaNexOid oid) =>
             RunOidCommand(OidCommand.GET_CLASS_NAME_BY_OID, oid).Reader.ReadRemainingString(Cas.Encoding);
 
-        private CasResponse RunOidCommand(OidCommand command, VeltaNexOid oid)
-        {
-            EnsureOpen();
-            return Run(() => Cas.OidCommand(command, oid));
-        }
+        private CasResponse RunOidCommand(OidCommand command, VeltaNexOid oid) => Run(() => Cas.OidCommand(command, oid));
 
         // ---------------------------------------------------- collections
 
@@ -518,7 +481,6 @@ namespace VeltaNex.Data.VeltaNexClient
         private CasResponse RunCollectionCommand(VeltaNexCollectionCommand command, VeltaNexOid oid, string attributeName,
             int? index, bool withValue, object value)
         {
-            EnsureOpen();
             Action<PacketWriter> writeValue = null;
             if (withValue)
             {
@@ -554,7 +516,6 @@ namespace VeltaNex.Data.VeltaNexClient
         public VeltaNexDataReader GetSchemaInfo(VeltaNexSchemaType type, string className, string attributeName,
             VeltaNexSchemaPatternMatch patternMatch)
         {
-            EnsureOpen();
             int total = 0;
             CasStatement statement = Run(() => CasStatement.SchemaInfo(Cas, Codec, type, className, attributeName, patternMatch, out total));
             var result = new ExecuteResult

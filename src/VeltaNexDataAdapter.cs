@@ -71,12 +71,6 @@ namespace VeltaNex.Data.VeltaNexClient
     {
         public VeltaNexRowUpdatingEventArgs(DataRow row, IDbCommand command, StatementType statementType,
             DataTableMapping tableMapping) : base(row, command, statementType, tableMapping) { }
-
-        public new VeltaNexCommand Command
-        {
-            get => (VeltaNexCommand)base.Command;
-            set => base.Command = value;
-        }
     }
 
     /// <summary>The event data of <see cref="VeltaNexDataAdapter.RowUpdated"/>.</summary>
@@ -84,7 +78,5 @@ namespace VeltaNex.Data.VeltaNexClient
     {
         public VeltaNexRowUpdatedEventArgs(DataRow row, IDbCommand command, StatementType statementType,
             DataTableMapping tableMapping) : base(row, command, statementType, tableMapping) { }
-
-        public new VeltaNexCommand Command => (VeltaNexCommand)base.Command;
     }
 }

@@ -680,9 +680,10 @@ namespace VeltaNexBroker
             {
                 string table = row["BaseTableName"] as string;
                 bool expression = row["IsExpression"] is true || string.IsNullOrEmpty(table);
-                // SqliteDataReader's DataTypeName drops the "(10,2)": the base table keeps it.
-                string declared = (expression ? null : Scalar("SELECT type FROM pragma_table_info(?1) WHERE name = ?2", table, row["BaseColumnName"]) as string)
-                    ?? row["DataTypeName"] as string;
+                // The base table keeps the declared "(10,2)" that SqliteDataReader's DataTypeName drops.
+                object[] info = expression ? null
+                    : Rows("SELECT type, dflt_value FROM pragma_table_info(?1) WHERE name = ?2", table, row["BaseColumnName"]).FirstOrDefault();
+                string declared = info?[0] as string ?? row["DataTypeName"] as string;
                 var column = new Column
                 {
                     Name = row["ColumnName"] as string,
@@ -693,16 +694,13 @@ namespace VeltaNexBroker
                     Key = row["IsKey"] is true,
                     AutoIncrement = row["IsAutoIncrement"] is true,
                     Unique = row["IsUnique"] is true,
+                    Default = info?[1] as string,
                 };
                 Match size = typeSize.Match(declared ?? string.Empty);
                 if (!expression && size.Success)
                 {
                     column.Precision = int.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture);
                     column.Scale = size.Groups[2].Success ? short.Parse(size.Groups[2].Value, CultureInfo.InvariantCulture) : (short)0;
-                }
-                if (!expression)
-                {
-                    column.Default = Scalar("SELECT dflt_value FROM pragma_table_info(?1) WHERE name = ?2", table, column.RealName) as string;
                 }
                 columns.Add(column);
             }
