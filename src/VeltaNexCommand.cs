@@ -1116,9 +1116,6 @@ namespace VeltaNex.Data.VeltaNexClient
                 // Errors when closing a statement are ignored (it may already
                 // be invalid).
             }
-            catch (VeltaNexException)
-            {
-            }
         }
 
         object ICloneable.Clone()

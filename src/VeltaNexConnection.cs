@@ -272,7 +272,7 @@ namespace VeltaNex.Data.VeltaNexClient
                 // After a failover, go back to the first host once rctime has passed, between
                 // transactions and with no reader open.
                 if (failedOverAt != 0 && CurrentTransaction == null && openReaders == 0 && !Cas.InTransaction
-                    && Environment.TickCount64 - failedOverAt >= Properties.RcTimeSeconds * 1000L)
+                    && !Cas.WasInTransactionWhenLost && Environment.TickCount64 - failedOverAt >= Properties.RcTimeSeconds * 1000L)
                 {
                     Logger.Info("Trying to go back to the first host {0}", Properties.Hosts[0]);
                     Cas.Reconnect();

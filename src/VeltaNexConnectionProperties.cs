@@ -53,7 +53,7 @@ namespace VeltaNex.Data.VeltaNexClient
         public bool LoadBalance { get; private set; }
         public int RcTimeSeconds { get; private set; } = MonitoringInterval;
         public bool UseSsl { get; private set; }
-        public bool SslValidateCertificate { get; private set; }
+        public bool SslValidateCertificate { get; private set; } = true;
         public bool PersistSecurityInfo { get; private set; }
         public ZeroDateTimeBehavior ZeroDateTimeBehavior { get; private set; }
         public bool HoldCursors { get; private set; } = true;

@@ -98,14 +98,16 @@ namespace VeltaNex.Data.VeltaNexClient
             bool any = false;
             foreach (ResultInfo info in result.Results)
             {
-                if (info.StatementType != VeltaNexStatementType.VELTANEX_STMT_SELECT)
+                if (info.StatementType is not (VeltaNexStatementType.VELTANEX_STMT_SELECT or VeltaNexStatementType.VELTANEX_STMT_GET_STATS
+                    or VeltaNexStatementType.VELTANEX_STMT_EVALUATE or VeltaNexStatementType.VELTANEX_STMT_CALL or VeltaNexStatementType.VELTANEX_STMT_CALL_SP))
                 {
                     any = true;
                     affected += Math.Max(0, info.ResultCount);
                 }
             }
-            // Only non-select results count; negative counts add 0. For SELECT, UPDATE of 3 and
-            // DELETE of -1 the result is 3. When every result is a SELECT, it is -1.
+            // Only results that are not SELECT-like (as LoadResult sees them) count; negative counts
+            // add 0. For SELECT, UPDATE of 3 and DELETE of -1 the result is 3. When every result is
+            // SELECT-like, it is -1.
             return any ? affected : -1;
         }
 

@@ -411,9 +411,9 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 {
                     // Best effort.
                 }
+                lastKnownInTransaction = InTransaction;
             }
             transport = null;
-            lastKnownInTransaction = InTransaction;
             casInfo = new byte[4];
         }
 

@@ -486,7 +486,10 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             int executeCode = reader.ReadInt();
             if (executeCode < 0)
             {
-                throw connection.ReadError(executeCode, reader);
+                // The handle was claimed above, so it is released before the error is thrown.
+                VeltaNexException error = connection.ReadError(executeCode, reader);
+                statement.Close(autoCommit, holdable);
+                throw error;
             }
             result = statement.ReadExecuteResult(executeCode, reader);
             return statement;

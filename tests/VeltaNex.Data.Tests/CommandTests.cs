@@ -251,6 +251,10 @@ namespace VeltaNex.Data.Tests
                 Assert.Equal(DBNull.Value, output.Value);
                 Assert.Equal(7L, both.Value);
             }
+            using (VeltaNexDataReader reader = new VeltaNexCommand("CALL upper('abc')", connection).ExecuteReader())
+            {
+                Assert.Equal(-1, reader.RecordsAffected);
+            }
         }
 
         // Job 13

@@ -98,6 +98,14 @@ namespace VeltaNex.Data.Tests
                 + ";database=testdb;connectiontimeout=10;maxconnectionretrycount=0;rctime=60");
             connection.Open();
             Assert.Equal("127.0.0.1:" + fixture.Broker.Port, connection.DataSource);
+            // A second connection loses its alt host with work of its own transaction on it.
+            Broker alt = Broker.Start(new BrokerOptions { Port = 0, Database = "testdb", DataFile = fixture.DataFile + ".alt" });
+            using var lost = new VeltaNexConnection("server=127.0.0.1;port=" + firstPort + ";althosts=127.0.0.1:" + alt.Port
+                + ";database=testdb;autocommit=false;maxconnectionretrycount=0;rctime=60");
+            lost.Open();
+            Execute(lost, "CREATE TABLE unsaved(x INT)");
+            alt.Dispose();
+            Assert.True(Assert.Throws<VeltaNexException>(() => Execute(lost, "INSERT INTO unsaved VALUES (1)")).IsCommunicationError);
             using (Broker.Start(new BrokerOptions { Port = firstPort, Database = "testdb", DataFile = fixture.DataFile }))
             {
                 Assert.True(connection.Ping());
@@ -105,6 +113,7 @@ namespace VeltaNex.Data.Tests
                 Thread.Sleep(61000);
                 Assert.True(connection.Ping());
                 Assert.Equal("127.0.0.1:" + firstPort, connection.DataSource);
+                Assert.False(lost.Ping());
             }
         }
 
@@ -168,11 +177,11 @@ namespace VeltaNex.Data.Tests
         [Fact]
         public void ConnectsOverSsl()
         {
-            using (var connection = fixture.Open("usessl=true"))
+            using (var connection = fixture.Open("usessl=true;sslvalidatecertificate=false"))
             {
                 Assert.Equal(1L, Scalar(connection, "SELECT 1"));
             }
-            var validating = new VeltaNexConnection(fixture.ConnectionString("usessl=true;sslvalidatecertificate=true"));
+            var validating = new VeltaNexConnection(fixture.ConnectionString("usessl=true"));
             Assert.Equal((int)VeltaNexErrorCode.ER_SSL_HANDSHAKE, Assert.Throws<VeltaNexException>(() => validating.Open()).ErrorCode);
         }
 
@@ -209,6 +218,9 @@ namespace VeltaNex.Data.Tests
             fixture.Restart();
             Assert.Equal(version, connection.ServerVersion);
             Assert.Equal(2L, Scalar(connection, "SELECT 1 + 1"));
+            VeltaNexDataReader reader = new VeltaNexCommand("SELECT 1", connection).ExecuteReader();
+            fixture.Restart();
+            Assert.True(Assert.Throws<VeltaNexException>(() => reader.Close()).IsCommunicationError);
         }
 
         [Fact]
