@@ -286,7 +286,7 @@ namespace VeltaNex.Data.VeltaNexClient
                     int index = indexOfName(marker.Name);
                     if (index < 0)
                     {
-                        throw new VeltaNexException(-21007, marker.Name + ": " + Messages.Get(MsgId.ParameterNotFound));
+                        throw new VeltaNexException((int)VeltaNexErrorCode.ER_NOT_BIND, marker.Name + ": " + Messages.Get(MsgId.ParameterNotFound));
                     }
                     targets[m] = index;
                     bound.Add(index);

@@ -65,7 +65,7 @@ namespace VeltaNex.Data.VeltaNexClient
         // exposed through the ColumnInfos property.
         private ColumnMetaData[] columnInfos;
 
-        public int FetchSize { get; set; } = 100;
+        public int FetchSize { get; set; } = CasStatement.DefaultFetchSize;
 
         public VeltaNexStatementType StatementType { get; private set; }
             = VeltaNexStatementType.VELTANEX_STMT_UNKNOWN;
@@ -674,7 +674,7 @@ namespace VeltaNex.Data.VeltaNexClient
         {
             CCIPrepareOption flag = CCIPrepareOption.CCI_PREPARE_NORMAL;
             // Pinning is requested only when the protocol version is at least 7.
-            if (pinned && conn.Cas != null && conn.Cas.ProtocolVersion >= 7)
+            if (pinned && conn.Cas != null && conn.Cas.ProtocolVersion >= CasProtocol.ProtocolV7)
             {
                 // The compiled plan stays in the XASL cache until this handle
                 // is closed.
@@ -930,7 +930,7 @@ namespace VeltaNex.Data.VeltaNexClient
                     {
                         CloseStatement(c.Statement);
                     }
-                    throw new VeltaNexException(-21007,
+                    throw new VeltaNexException((int)VeltaNexErrorCode.ER_NOT_BIND,
                         Messages.Get(MsgId.NotAllParametersAreBound) +
                         $" (statement has {c.Statement.ParameterCount} markers, {binds.Count} bound)");
                 }
@@ -940,7 +940,7 @@ namespace VeltaNex.Data.VeltaNexClient
                         autoCommit, holdable, RetrieveGeneratedKeys);
                 }
                 catch (VeltaNexException e) when (!c.Owned &&
-                    (e.ErrorCode == -10024 || e.ErrorCode == -10006))
+                    (e.ErrorCode == -10024 || e.ErrorCode == (int)VeltaNexErrorCode.CAS_ER_SRV_HANDLE))
                 {
                     // PREPARE_NOT_CALLED / invalid prepared handle: reprepare
                     // once on a fresh handle.

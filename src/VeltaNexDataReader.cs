@@ -72,7 +72,7 @@ namespace VeltaNex.Data.VeltaNexClient
             this.behavior = behavior;
             this.disposeCommand = disposeCommand;
             // A FetchSize of 0 or less falls back to 100 rows per fetch.
-            fetchSize = command.FetchSize > 0 ? command.FetchSize : 100;
+            fetchSize = command.FetchSize > 0 ? command.FetchSize : CasStatement.DefaultFetchSize;
             recordsAffected = ComputeRecordsAffected(result);
 
             LoadResult(stmt.StatementType, result.TotalCount, result.FirstPage);
@@ -472,7 +472,7 @@ namespace VeltaNex.Data.VeltaNexClient
         {
             // a NUMERIC with precision over 28 digits does not fit into .NET decimal
             // (96-bit) and is exposed as its exact string representation instead
-            if (c.Type == VeltaNexDataType.CCI_U_TYPE_NUMERIC && c.Precision > 28)
+            if (c.Type == VeltaNexDataType.CCI_U_TYPE_NUMERIC && c.Precision > ValueCodec.MaxDecimalPrecision)
             {
                 return typeof(string);
             }

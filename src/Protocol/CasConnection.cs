@@ -24,9 +24,9 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         private readonly object sync = new object();
 
         // Connection data echoed back by the broker in every response.
-        private byte[] casInfo = new byte[4];
-        private byte[] brokerInfo = new byte[8];
-        private byte[] sessionId = new byte[20];
+        private byte[] casInfo = new byte[CasProtocol.CasInfoSize];
+        private byte[] brokerInfo = new byte[CasProtocol.BrokerInfoSize];
+        private byte[] sessionId = new byte[CasProtocol.SessionIdSize];
 
         private ICasTransport transport;
         private bool broken;
@@ -83,15 +83,15 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         public byte[] CasInfo => (byte[])casInfo.Clone();
 
         /// <summary>Broker info byte 0: the DBMS type.</summary>
-        public byte DbmsType => brokerInfo[0];
+        public byte DbmsType => brokerInfo[CasProtocol.BrokerInfoDbmsType];
         /// <summary>Broker info byte 2: statement pooling.</summary>
-        public bool StatementPooling => brokerInfo[2] == 1;
+        public bool StatementPooling => brokerInfo[CasProtocol.BrokerInfoStatementPooling] == 1;
         /// <summary>Broker info byte 5: bit 7 — renewed error codes.</summary>
-        public bool RenewedErrorCode => (brokerInfo[5] & 0x80) != 0;
+        public bool RenewedErrorCode => (brokerInfo[CasProtocol.BrokerInfoFunctionFlag] & CasProtocol.RenewedErrorCode) != 0;
         /// <summary>Broker info byte 5: bit 6 — holdable results.</summary>
-        public bool SupportsHoldableResult => (brokerInfo[5] & 0x40) != 0;
-        public bool ReconnectWhenServerDown => (brokerInfo[5] & 0x20) != 0;
-        public bool InTransaction => casInfo[0] == 1;
+        public bool SupportsHoldableResult => (brokerInfo[CasProtocol.BrokerInfoFunctionFlag] & CasProtocol.SupportHoldableResult) != 0;
+        public bool ReconnectWhenServerDown => (brokerInfo[CasProtocol.BrokerInfoFunctionFlag] & CasProtocol.ReconnectWhenServerDown) != 0;
+        public bool InTransaction => casInfo[CasProtocol.CasInfoStatus] == CasProtocol.CasInfoStatusActive;
         public bool WasInTransactionWhenLost => lastKnownInTransaction;
 
         /// <summary>
@@ -162,10 +162,10 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         {
             switch (e.ErrorCode)
             {
-                case -21024:
-                case -21019:
-                case -21013:
-                case -21003:
+                case (int)VeltaNexErrorCode.ER_CONNECTION_TIMEOUT:
+                case (int)VeltaNexErrorCode.ER_TIMEOUT:
+                case (int)VeltaNexErrorCode.ER_CONNECTION:
+                case (int)VeltaNexErrorCode.ER_COMMUNICATION:
                 case -10101:
                 case -10025:
                 case -10017:
@@ -214,7 +214,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 {
                     // Above 65535 the peer is not a broker at all.
                     if (redirectPort > 65535)
-                        throw new VeltaNexException(-21013, "The server at " + host + " did not answer like a VeltaNex broker.");
+                        throw new VeltaNexException((int)VeltaNexErrorCode.ER_CONNECTION, "The server at " + host + " did not answer like a VeltaNex broker.");
                     t.Dispose();
                     Logger.Debug("Broker redirected the connection to port {0}", redirectPort);
                     t = TransportFactory(new HostAddress(host.Host, redirectPort), RemainingMs(deadline));
@@ -233,7 +233,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 finally { Array.Clear(dbInfo, 0, dbInfo.Length); }
 
                 int responseLength = ReadInt(stream);
-                byte[] casInfo = ReadFully(stream, 4);
+                byte[] casInfo = ReadFully(stream, CasProtocol.CasInfoSize);
                 if (responseLength < 4 || responseLength > MaxFrameSize)
                     throw new VeltaNexException(VeltaNexErrorCode.ER_ILLEGAL_DATA_SIZE);
                 var reader = new PacketReader(ReadFully(stream, responseLength));
@@ -243,7 +243,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     int indicator = reader.ReadInt();
                     // DBMS errors above -10000 and the authentication failure -1018
                     // are offset by 9000.
-                    if ((result == -1 && indicator > -10000) || indicator == -1018)
+                    if ((result == CasProtocol.CasErrorIndicator && indicator > -10000) || indicator == -1018)
                         indicator -= 9000;
                     string serverMessage = reader.ReadRemainingString(settings.Encoding);
                     if (string.IsNullOrEmpty(serverMessage))
@@ -251,19 +251,19 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     throw new VeltaNexException(indicator, serverMessage, result);
                 }
 
-                byte[] brokerInfo = reader.ReadBytes(8);
-                int serverVersion = (brokerInfo[4] & 0x40) != 0 ? brokerInfo[4] & 0x3F : 0;
-                if (serverVersion < 7)
+                byte[] brokerInfo = reader.ReadBytes(CasProtocol.BrokerInfoSize);
+                int serverVersion = (brokerInfo[CasProtocol.BrokerInfoProtoVersion] & CasProtocol.ProtoIndicator) != 0 ? brokerInfo[CasProtocol.BrokerInfoProtoVersion] & CasProtocol.ProtoVersionMask : 0;
+                if (serverVersion < CasProtocol.MinServerProtocolVersion)
                     throw new VeltaNexException(VeltaNexErrorCode.ER_NOT_SUPPORTED_PROTOCOL);
                 int casId = 0;
-                if (serverVersion >= 4 && reader.Remaining >= 4)
+                if (serverVersion >= CasProtocol.ProtocolV4 && reader.Remaining >= 4)
                 {
                     casId = reader.ReadInt();
                 }
                 byte[] sessionId = this.sessionId;
-                if (serverVersion >= 3 && reader.Remaining >= 20)
+                if (serverVersion >= CasProtocol.ProtocolV3 && reader.Remaining >= CasProtocol.SessionIdSize)
                 {
-                    sessionId = reader.ReadBytes(20);
+                    sessionId = reader.ReadBytes(CasProtocol.SessionIdSize);
                 }
 
                 // The handshake itself is bounded by the dial timeout; afterwards
@@ -277,7 +277,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 CasProcessId = result;
                 CasId = casId;
                 ServerProtocolVersion = serverVersion;
-                ProtocolVersion = Math.Min(serverVersion, 9);
+                ProtocolVersion = Math.Min(serverVersion, CasProtocol.ClientProtocolVersion);
                 ActiveHost = host;
                 Generation++;
                 lock (handleOwners) handleOwners.Clear();
@@ -315,24 +315,24 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
 
         internal byte[] CreateDbInfo(HostAddress host)
         {
-            byte[] info = new byte[628];
-            CopyString(info, 0, 32, settings.Database, settings.Encoding, "database name");
-            CopyString(info, 32, 32, settings.User, settings.Encoding, "user name");
-            CopyString(info, 64, 32, settings.Password, settings.Encoding, "password");
+            byte[] info = new byte[CasProtocol.DbInfoSize];
+            CopyString(info, 0, CasProtocol.DbNameSize, settings.Database, settings.Encoding, "database name");
+            CopyString(info, 32, CasProtocol.DbUserSize, settings.User, settings.Encoding, "user name");
+            CopyString(info, 64, CasProtocol.DbPasswordSize, settings.Password, settings.Encoding, "password");
 
             // url:  veltanex:ado.net:<host>:<port>:<db>:<user>::
             string url = string.Format(CultureInfo.InvariantCulture,
                 "veltanex:ado.net:{0}:{1}:{2}:{3}::", host?.Host, host?.Port, settings.Database, settings.User);
             byte[] urlBytes = Encoding.ASCII.GetBytes(url);
             byte[] driver = Encoding.ASCII.GetBytes(DriverVersion);
-            if (urlBytes.Length + driver.Length + 3 <= 512 && driver.Length <= 20)
+            if (urlBytes.Length + driver.Length + 3 <= CasProtocol.UrlSize && driver.Length <= 20)
             {
                 Buffer.BlockCopy(urlBytes, 0, info, 96, urlBytes.Length);
                 int clientVersionOffset = 96 + urlBytes.Length + 1;
                 info[clientVersionOffset] = (byte)driver.Length;
                 Buffer.BlockCopy(driver, 0, info, clientVersionOffset + 1, driver.Length);
             }
-            Buffer.BlockCopy(sessionId, 0, info, 608, 20);
+            Buffer.BlockCopy(sessionId, 0, info, 608, CasProtocol.SessionIdSize);
             return info;
         }
 
@@ -414,7 +414,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 lastKnownInTransaction = InTransaction;
             }
             transport = null;
-            casInfo = new byte[4];
+            casInfo = new byte[CasProtocol.CasInfoSize];
         }
 
         public void Dispose() => Close();
@@ -454,7 +454,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     int responseLength = BinaryPrimitives.ReadInt32BigEndian(frameHeader);
                     if (responseLength < 0 || responseLength > MaxFrameSize)
                         throw new InvalidDataException("Invalid response frame length " + responseLength + ".");
-                    var newCasInfo = new byte[4];
+                    var newCasInfo = new byte[CasProtocol.CasInfoSize];
                     Buffer.BlockCopy(frameHeader, 4, newCasInfo, 0, newCasInfo.Length);
                     casInfo = newCasInfo;
                     frame = responseLength > 0 ? ReadFully(stream, responseLength) : Array.Empty<byte>();
@@ -505,12 +505,12 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         {
             int errorCode = reader.Remaining >= 4 ? reader.ReadInt() : -21023;
             string message;
-            if (ReconnectWhenServerDown && (casInfo[3] & 4) != 0
-                && reader.Remaining >= 20)
+            if (ReconnectWhenServerDown && (casInfo[CasProtocol.CasInfoAdditionalFlag] & CasProtocol.CasInfoFlagNewSessionId) != 0
+                && reader.Remaining >= CasProtocol.SessionIdSize)
             {
                 // With the "broker resets Session_ID" flag the message is followed by the new id.
-                message = reader.ReadNullTerminatedString(reader.Remaining - 20, settings.Encoding);
-                sessionId = reader.ReadBytes(20);
+                message = reader.ReadNullTerminatedString(reader.Remaining - CasProtocol.SessionIdSize, settings.Encoding);
+                sessionId = reader.ReadBytes(CasProtocol.SessionIdSize);
             }
             else
             {
@@ -529,7 +529,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         /// </summary>
         internal int ConvertErrorCode(int indicator, int errorCode)
         {
-            if (!RenewedErrorCode && (indicator == -1 || errorCode == -1018) && errorCode > -10000)
+            if (!RenewedErrorCode && (indicator == CasProtocol.CasErrorIndicator || errorCode == -1018) && errorCode > -10000)
                 return errorCode - 9000;
             return errorCode;
         }
@@ -600,7 +600,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         public void EndTransaction(bool commit)
         {
             var request = new PacketWriter(CasFunctionCode.EndTran);
-            request.AddByte(commit ? (byte)1 : (byte)2);
+            request.AddByte(commit ? CasProtocol.EndTranCommit : CasProtocol.EndTranRollback);
             SendReceive(request, 0);
         }
 
@@ -642,7 +642,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         public void EndSession()
         {
             SendReceive(new PacketWriter(CasFunctionCode.EndSession), 0);
-            sessionId = new byte[20];
+            sessionId = new byte[CasProtocol.SessionIdSize];
         }
 
         /// <summary>
@@ -693,7 +693,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 else
                 {
                     result.SetResultCode(i, responseCode);
-                    byte[] oid = reader.ReadBytes(8);
+                    byte[] oid = reader.ReadBytes(CasProtocol.OidSize);
                     result.SetOid(i, VeltaNexOid.FromBytesOrNull(oid));
                 }
             }

@@ -353,14 +353,14 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         public ExecuteResult Execute(IList<BindValue> binds, byte[] paramModes, int maxRow, int queryTimeoutMs, bool autoCommit, bool holdable, bool generatedKeys)
         {
             EnsureUsable();
-            byte flag = 0x02;
+            byte flag = (byte)CCIExecutionOption.CCI_EXEC_QUERY_ALL;
             if (holdable && connection.SupportsHoldableResult)
             {
-                flag |= 0x20;
+                flag |= (byte)CCIExecutionOption.CCI_EXEC_HOLDABLE;
             }
             if (generatedKeys)
             {
-                flag |= 0x40;
+                flag |= (byte)CCIExecutionOption.CCI_EXEC_GET_GENERATED_KEYS;
             }
             var writer = new PacketWriter(CasFunctionCode.Execute);
             writer.AddInt(Handle);
@@ -422,7 +422,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 StatementType = result.Results[0].StatementType;
             }
 
-            if (connection.ProtocolVersion >= 2 && reader.Remaining > 0)
+            if (connection.ProtocolVersion >= CasProtocol.ProtocolV2 && reader.Remaining > 0)
             {
                 // Included result set metadata flag.
                 if (reader.ReadByte() == 1)
@@ -436,7 +436,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     AdjustCallColumns();
                 }
             }
-            if (connection.ProtocolVersion >= 5 && reader.Remaining >= 4)
+            if (connection.ProtocolVersion >= CasProtocol.ProtocolV5 && reader.Remaining >= 4)
             {
                 reader.ReadInt(); // shard id
             }
@@ -452,14 +452,14 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
         /// <summary>A combined prepare+execute; returns the prepared statement.</summary>
         public static CasStatement PrepareAndExecute(CasConnection connection, ValueCodec codec, string sql, byte prepareFlag, int maxRow, int queryTimeoutMs, bool autoCommit, bool holdable, bool generatedKeys, out ExecuteResult result)
         {
-            byte flag = 0x02;
+            byte flag = (byte)CCIExecutionOption.CCI_EXEC_QUERY_ALL;
             if (holdable && connection.SupportsHoldableResult)
             {
-                flag |= 0x20;
+                flag |= (byte)CCIExecutionOption.CCI_EXEC_HOLDABLE;
             }
             if (generatedKeys)
             {
-                flag |= 0x40;
+                flag |= (byte)CCIExecutionOption.CCI_EXEC_GET_GENERATED_KEYS;
             }
             var writer = new PacketWriter(connection.ProtocolVersion == CasProtocol.ProtocolV2
                 ? CasFunctionCode.CursorClose : CasFunctionCode.PrepareAndExecute);
@@ -784,7 +784,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             }
             if (!connection.OwnsHandle(Handle, this))
             {
-                throw new VeltaNexException(-10006, @"The statement's server handle was freed (end of its transaction or a rollback) and now belongs to another statement.");
+                throw new VeltaNexException((int)VeltaNexErrorCode.CAS_ER_SRV_HANDLE, @"The statement's server handle was freed (end of its transaction or a rollback) and now belongs to another statement.");
             }
         }
     }

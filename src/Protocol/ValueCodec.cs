@@ -128,9 +128,9 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             // byte is read later, by ReadCollection.
             switch (collectionFlag)
             {
-                case 0x20: return VeltaNexDataType.CCI_U_TYPE_SET;
-                case 0x40: return VeltaNexDataType.CCI_U_TYPE_MULTISET;
-                case 0x60: return VeltaNexDataType.CCI_U_TYPE_SEQUENCE;
+                case CasProtocol.CollectionSet: return VeltaNexDataType.CCI_U_TYPE_SET;
+                case CasProtocol.CollectionMultiset: return VeltaNexDataType.CCI_U_TYPE_MULTISET;
+                case CasProtocol.CollectionSequence: return VeltaNexDataType.CCI_U_TYPE_SEQUENCE;
                 default: return (VeltaNexDataType)baseType;
             }
         }
@@ -227,7 +227,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 {
                     // An OBJECT always consumes 8 bytes, whatever the size. A null result from
                     // FromBytesOrNull becomes DBNull.
-                    byte[] raw = reader.ReadBytes(8);
+                    byte[] raw = reader.ReadBytes(CasProtocol.OidSize);
                     return VeltaNexOid.FromBytesOrNull(raw) is VeltaNexOid oid ? oid : (object)DBNull.Value;
                 }
                 case VeltaNexDataType.CCI_U_TYPE_BIT:
@@ -340,7 +340,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             catch (ArgumentOutOfRangeException)
             {
                 // A value .NET can't represent surfaces as an error naming the offending fields.
-                throw new VeltaNexException(-21005,
+                throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION,
                     string.Format(CultureInfo.InvariantCulture,
                         "Invalid date/time value {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}.{6:000}",
                         year, month, day, hour, minute, second, millisecond));
@@ -429,7 +429,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     return writer.AddStringWithNull(ValueConverter.ToInvariantString(value), Encoding);
                 case VeltaNexDataType.CCI_U_TYPE_TIMETZ:
                 case VeltaNexDataType.CCI_U_TYPE_GRAPH_OBJECT:
-                    throw new VeltaNexException(-21005, type + " values can't be sent as parameters; use a literal or another type.");
+                    throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, type + " values can't be sent as parameters; use a literal or another type.");
                 case VeltaNexDataType.CCI_U_TYPE_NUMERIC:
                     return writer.AddStringWithNull(ValueConverter.ToNumericString(value), Encoding.ASCII);
                 case VeltaNexDataType.CCI_U_TYPE_BIT:
@@ -526,7 +526,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     // The value slot is empty.
                     return writer.AddNull();
                 default:
-                    throw new VeltaNexException(-21005, Messages.Get(MsgId.DontKnowHowToWriteParameter) + ": " + type);
+                    throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, Messages.Get(MsgId.DontKnowHowToWriteParameter) + ": " + type);
             }
         }
 
@@ -538,7 +538,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             // Strings and byte arrays are enumerable but rejected, so they are never split into
             // chars or bytes as elements.
             if (value is not System.Collections.IEnumerable raw || value is string || value is byte[])
-                throw new VeltaNexException(-21005, "A collection parameter value must be an array or an IEnumerable.");
+                throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, "A collection parameter value must be an array or an IEnumerable.");
             foreach (object? e in raw)
                 elements.Add(e is DBNull ? null : e);
             // When inference also gives FIRST (an empty or all-null list), the block holds only

@@ -104,10 +104,10 @@ internal static class ValueConverter
         {
             decimal dm => dm.ToString(CultureInfo.InvariantCulture),
             double d when double.IsNaN(d) || double.IsInfinity(d) =>
-                throw new VeltaNexException(-21005, "NaN / Infinity can't be stored as NUMERIC."),
+                throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, "NaN / Infinity can't be stored as NUMERIC."),
             double d => d.ToString("R", CultureInfo.InvariantCulture),
             float f when float.IsNaN(f) || float.IsInfinity(f) =>
-                throw new VeltaNexException(-21005, "NaN / Infinity can't be stored as NUMERIC."),
+                throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, "NaN / Infinity can't be stored as NUMERIC."),
             float f => f.ToString("R", CultureInfo.InvariantCulture),
             bool b => b ? "1" : "0",
             string str => str.Trim(),
@@ -216,7 +216,7 @@ internal static class ValueConverter
             try { return Convert.FromHexString(t); }
             catch (FormatException) { }
         }
-        throw new VeltaNexException(-21005, "A BIT/VARBIT parameter given as a string must contain hexadecimal digits.");
+        throw new VeltaNexException((int)VeltaNexErrorCode.ER_TYPE_CONVERSION, "A BIT/VARBIT parameter given as a string must contain hexadecimal digits.");
     }
 
     /// <summary>Converts a <see cref="BitArray"/> to the packed form used by VARBIT values, most significant bit first, padding the final byte with zero bits.</summary>
