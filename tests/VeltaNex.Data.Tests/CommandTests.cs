@@ -19,7 +19,6 @@ namespace VeltaNex.Data.Tests
             this.fixture = fixture;
         }
 
-        // Job 5
         [Fact]
         public void DdlAndDmlReturnTheRowsTheyAffected()
         {
@@ -33,7 +32,6 @@ namespace VeltaNex.Data.Tests
             Assert.Throws<InvalidOperationException>(() => new VeltaNexCommand(" ", connection).ExecuteNonQuery());
         }
 
-        // Job 6
         [Fact]
         public void ParametersBindEveryValueTypeByNameOrPosition()
         {
@@ -98,7 +96,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(-21007, Assert.Throws<VeltaNexException>(() => command.ExecuteScalar()).ErrorCode);
         }
 
-        // Job 7
         [Fact]
         public void ReaderGivesTypedValuesTheSchemaAndEveryRow()
         {
@@ -157,7 +154,6 @@ namespace VeltaNex.Data.Tests
             }
         }
 
-        // Job 8
         [Fact]
         public void ScalarGivesTheFirstValueOrNull()
         {
@@ -169,7 +165,6 @@ namespace VeltaNex.Data.Tests
             Assert.Null(Scalar(connection, "SELECT x FROM scalar WHERE x > 100"));
         }
 
-        // Job 9
         [Fact]
         public void APreparedCommandRunsAgainWithNewValues()
         {
@@ -209,7 +204,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(2, Scalar(connection, "SELECT id FROM reprepared"));
         }
 
-        // Job 10
         [Fact]
         public void EveryResultOfAMultiStatementTextIsRead()
         {
@@ -229,7 +223,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(1, Count(single.ExecuteReader(CommandBehavior.SingleResult)));
         }
 
-        // Job 12
         [Fact]
         public void ProceduresReturnTheirValueAndOutParameters()
         {
@@ -257,7 +250,6 @@ namespace VeltaNex.Data.Tests
             }
         }
 
-        // Job 13
         [Fact]
         public void GeneratedKeysAndTheLastInsertId()
         {
@@ -281,7 +273,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(3L, Scalar(connection, "SELECT count(*) FROM keyed"));
         }
 
-        // Job 14
         [Fact]
         public void OneStatementRunsForManyRowsOfValues()
         {
@@ -296,7 +287,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(2L, Scalar(connection, "SELECT count(*) FROM arrayed"));
         }
 
-        // Job 15
         [Fact]
         public void ABatchOfTextsRunsEachOne()
         {
@@ -313,7 +303,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(5L, Scalar(connection, "SELECT sum(x) FROM batched"));
         }
 
-        // Job 18
         [Fact]
         public void TheQueryPlanNamesTheTable()
         {
@@ -324,7 +313,6 @@ namespace VeltaNex.Data.Tests
             Assert.Contains("planned", command.GetQueryPlan());
         }
 
-        // Job 19
         [Fact]
         public void ARunningCommandIsCancelledOrTimedOut()
         {
@@ -351,7 +339,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(ConnectionState.Closed, disconnecting.State);
         }
 
-        // Job 26
         [Fact]
         public void ZeroDatesFollowTheSettingAndZonedValuesRoundTrip()
         {
@@ -385,7 +372,6 @@ namespace VeltaNex.Data.Tests
             }
         }
 
-        // Job 27
         [Fact]
         public void HeldCursorsKeepReadingAcrossACommitAndOthersEnd()
         {

@@ -39,7 +39,6 @@ namespace VeltaNex.Data.Tests
             return port;
         }
 
-        // Job 1
         [Fact]
         public void ConnectionStringsParseKeyValueAndUrlFormsAndRefuseBadKeysAndValues()
         {
@@ -57,7 +56,6 @@ namespace VeltaNex.Data.Tests
             Assert.Throws<VeltaNexException>(() => new VeltaNexConnection("server=h;port=33000"));
         }
 
-        // Job 2
         [Fact]
         public void OpenStartsASessionAndCloseEndsIt()
         {
@@ -89,7 +87,6 @@ namespace VeltaNex.Data.Tests
             }
         }
 
-        // Job 3
         [Fact]
         public void FailsOverToAnAltHostAndGoesBackToTheFirstAfterRcTime()
         {
@@ -173,7 +170,6 @@ namespace VeltaNex.Data.Tests
             }
         }
 
-        // Job 4
         [Fact]
         public void ConnectsOverSsl()
         {
@@ -185,7 +181,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal((int)VeltaNexErrorCode.ER_SSL_HANDSHAKE, Assert.Throws<VeltaNexException>(() => validating.Open()).ErrorCode);
         }
 
-        // Job 23
         [Fact]
         public void LogsToTheCallersLoggerAndToTheLogFile()
         {
@@ -209,7 +204,6 @@ namespace VeltaNex.Data.Tests
             Directory.Delete(folder, true);
         }
 
-        // Job 25
         [Fact]
         public void ARequestThatLostItsConnectionRunsAgainOnANewOne()
         {
@@ -240,7 +234,6 @@ namespace VeltaNex.Data.Tests
             Assert.Throws<VeltaNexException>(() => connection.ServerVersion);
         }
 
-        // Job 28
         [Fact]
         public void SessionFunctionsAnswerFromTheSession()
         {

@@ -15,7 +15,6 @@ namespace VeltaNex.Data.Tests
             this.fixture = fixture;
         }
 
-        // Job 11
         [Fact]
         public void TransactionsCommitRollBackAndKeepSavepoints()
         {
@@ -50,7 +49,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(1L, Scalar(connection, "SELECT count(*) FROM tx"));
         }
 
-        // Job 16
         [Fact]
         public void LobsAreWrittenBoundAndReadBack()
         {
@@ -88,7 +86,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(new string('é', 70000), reader.GetString(1));
         }
 
-        // Job 17
         [Fact]
         public void SchemaCollectionsDescribeTheDatabase()
         {
@@ -123,7 +120,6 @@ namespace VeltaNex.Data.Tests
         private static string[] Names(DataTable table, string column) =>
             table.Rows.Cast<DataRow>().Select(row => (string)row[column]).ToArray();
 
-        // Job 20
         [Fact]
         public void DatabaseParametersAreReadAndSet()
         {
@@ -139,7 +135,6 @@ namespace VeltaNex.Data.Tests
             Assert.False(connection.GetAutoCommit());
         }
 
-        // Job 21
         [Fact]
         public void RowsCarryOidsThatTheOidCommandsActOn()
         {
@@ -169,7 +164,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(1L, Scalar(connection, "SELECT count(*) FROM things"));
         }
 
-        // Job 22
         [Fact]
         public void CollectionsAreReadBoundAndChangedOnTheirOid()
         {
@@ -197,7 +191,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal(3, connection.GetSizeOfCollection(oid, "items"));
         }
 
-        // Job 24
         [Fact]
         public void AnAdapterFillsATableAndWritesItsChangesBack()
         {
@@ -229,7 +222,6 @@ namespace VeltaNex.Data.Tests
             Assert.Equal("three", Scalar(connection, "SELECT name FROM adapted WHERE id = 3"));
         }
 
-        // Job 29
         [Fact]
         public void TypeNameHelpersClassifyAndMapTypeNames()
         {
