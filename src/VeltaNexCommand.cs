@@ -744,7 +744,7 @@ namespace VeltaNex.Data.VeltaNexClient
                 return value;
             }
             VeltaNexLob lob = type == VeltaNexDataType.CCI_U_TYPE_BLOB ?
-                (VeltaNexLob)new VeltaNexBlob(conn) : new VeltaNexClob(conn);
+                new VeltaNexBlob(conn) : new VeltaNexClob(conn);
             switch (value)
             {
                 case byte[] b:

@@ -611,7 +611,7 @@ namespace VeltaNex.Data.VeltaNexClient
                 row[SchemaTableOptionalColumn.BaseCatalogName] = conn?.Database;
                 row[SchemaTableColumn.BaseColumnName] = string.IsNullOrEmpty(col.RealName) ? GetName(i) : col.RealName;
                 row[SchemaTableColumn.BaseSchemaName] = DBNull.Value;
-                row[SchemaTableColumn.BaseTableName] = string.IsNullOrEmpty(col.Table) ? DBNull.Value : (object)col.Table;
+                row[SchemaTableColumn.BaseTableName] = string.IsNullOrEmpty(col.Table) ? DBNull.Value : col.Table;
                 row[SchemaTableColumn.DataType] = ClrTypeOf(col);
                 row[SchemaTableColumn.ProviderType] = (int)col.Type;
                 row["ProviderTypeName"] = GetColumnTypeName(i);
@@ -718,7 +718,7 @@ namespace VeltaNex.Data.VeltaNexClient
             return value;
         }
 
-        public override object GetValue(int ordinal) => RawValue(ordinal) ?? (object)DBNull.Value;
+        public override object GetValue(int ordinal) => RawValue(ordinal) ?? DBNull.Value;
 
         // object-producing convenience accessors; the port drops
         // the legacy ColumnValue wrapper, so these simply expose the typed value

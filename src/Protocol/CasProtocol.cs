@@ -100,7 +100,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 driverInfo[i] = (byte)magic[i];
             }
             driverInfo[5] = ClientJdbc;
-            driverInfo[6] = ProtoIndicator | (byte)ClientProtocolVersion;
+            driverInfo[6] = ProtoIndicator | ClientProtocolVersion;
             driverInfo[7] = RenewedErrorCode | SupportHoldableResult;
             return driverInfo;
         }

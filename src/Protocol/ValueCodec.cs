@@ -163,7 +163,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     string? raw = reader.ReadNullTerminatedString(size, Encoding.ASCII);
                     // A precision beyond what a decimal holds is returned as the trimmed text.
                     if (precision > MaxDecimalPrecision)
-                        return raw is null ? (object)DBNull.Value : raw.Trim();
+                        return raw is null ? DBNull.Value : raw.Trim();
                     return ParseNumeric(raw);
                 }
 
@@ -228,7 +228,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     // An OBJECT always consumes 8 bytes, whatever the size. A null result from
                     // FromBytesOrNull becomes DBNull.
                     byte[] raw = reader.ReadBytes(CasProtocol.OidSize);
-                    return VeltaNexOid.FromBytesOrNull(raw) is VeltaNexOid oid ? oid : (object)DBNull.Value;
+                    return VeltaNexOid.FromBytesOrNull(raw) is VeltaNexOid oid ? oid : DBNull.Value;
                 }
                 case VeltaNexDataType.CCI_U_TYPE_BIT:
                 case VeltaNexDataType.CCI_U_TYPE_VARBIT:
@@ -253,7 +253,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     // column carries, so decode it into an OID like that column does. Anything
                     // else stays raw bytes.
                     return graph.Length == 8
-                        ? (VeltaNexOid.FromBytesOrNull(graph) is VeltaNexOid goid ? goid : (object)DBNull.Value)
+                        ? (VeltaNexOid.FromBytesOrNull(graph) is VeltaNexOid goid ? goid : DBNull.Value)
                         : graph;
                 }
                 case VeltaNexDataType.CCI_U_TYPE_FIRST:
@@ -265,7 +265,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 default:
                     // Unknown types come back as raw bytes. A size of zero or less gives an empty
                     // array without reading.
-                    return size > 0 ? reader.ReadBytes(size) : (object)Array.Empty<byte>();
+                    return size > 0 ? reader.ReadBytes(size) : Array.Empty<byte>();
             }
         }
 
@@ -283,7 +283,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                 // An element of size zero or less is null. The exception is BIT or VARBIT with
                 // size 0, which reads as an empty byte array.
                 bool bitIsNull = elementSize == 0 && (elementType == VeltaNexDataType.CCI_U_TYPE_BIT || elementType == VeltaNexDataType.CCI_U_TYPE_VARBIT);
-                elements[i] = (elementSize <= 0 && !bitIsNull) ? null! : (object)ReadValue(reader, elementType, elementSize, enc);
+                elements[i] = (elementSize <= 0 && !bitIsNull) ? null! : ReadValue(reader, elementType, elementSize, enc);
                 // DBNull results, such as null OIDs or zero dates under the default behaviour, are
                 // stored as null so that every null element looks the same.
                 if (elements[i] is DBNull) elements[i] = null!;

@@ -54,7 +54,7 @@ namespace VeltaNexBroker
                 case VeltaNexDataType.CCI_U_TYPE_UBIGINT:
                 {
                     ulong value = unchecked((ulong)reader.ReadLong());
-                    return value <= long.MaxValue ? (object)(long)value : value.ToString(CultureInfo.InvariantCulture);
+                    return value <= long.MaxValue ? (long)value : value.ToString(CultureInfo.InvariantCulture);
                 }
                 case VeltaNexDataType.CCI_U_TYPE_FLOAT: return (double)reader.ReadFloat();
                 case VeltaNexDataType.CCI_U_TYPE_DOUBLE:
