@@ -122,7 +122,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
             byte[] raw = oid?.Oid;
             // A missing OID, or one that isn't 8 bytes long, is sent as 8 zero bytes. The slot is
             // therefore always 12 bytes.
-            if (raw == null || raw.Length != 8) raw = new byte[8];
+            if (raw == null || raw.Length != CasProtocol.OidSize) raw = new byte[CasProtocol.OidSize];
             return AddBytes(raw);
         }
 

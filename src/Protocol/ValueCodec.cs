@@ -252,7 +252,7 @@ namespace VeltaNex.Data.VeltaNexClient.Protocol
                     // An 8-byte graph_object payload is the same OID bytes a CCI_U_TYPE_OBJECT
                     // column carries, so decode it into an OID like that column does. Anything
                     // else stays raw bytes.
-                    return graph.Length == 8
+                    return graph.Length == CasProtocol.OidSize
                         ? (VeltaNexOid.FromBytesOrNull(graph) is VeltaNexOid goid ? goid : DBNull.Value)
                         : graph;
                 }
